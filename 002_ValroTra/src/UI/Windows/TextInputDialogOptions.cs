@@ -1,0 +1,41 @@
+/*
+ * Holds the mutable settings of a text input dialog: title, prompt, initial text and button
+ * labels, a required flag with its error message, and a validator whose non-empty return blocks
+ * closing and is shown as the message. MaxLength, Width and Mode keep their zero or default values
+ * unless set.
+ */
+using System;
+
+namespace ValroTra.UI.Windows
+{
+    /// <summary>
+    /// 文本输入对话框配置。
+    /// </summary>
+    public sealed class TextInputDialogOptions
+    {
+        public string Title { get; set; } = "输入";
+
+        public string Prompt { get; set; } = "内容";
+
+        public string InitialText { get; set; } = string.Empty;
+
+        public bool IsRequired { get; set; }
+
+        public string RequiredErrorMessage { get; set; } = "请输入内容。";
+
+        /// <summary>
+        /// 返回空字符串或 null 表示通过；返回非空文本会阻止关闭对话框并显示消息。
+        /// </summary>
+        public Func<string, string>? Validator { get; set; }
+
+        public int MaxLength { get; set; }
+
+        public double Width { get; set; }
+
+        public string ConfirmButtonText { get; set; } = "确定";
+
+        public string CancelButtonText { get; set; } = "取消";
+
+        public TextInputDialogMode Mode { get; set; }
+    }
+}

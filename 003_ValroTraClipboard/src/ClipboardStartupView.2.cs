@@ -1,0 +1,10 @@
+namespace ValroTra.Clipboard;
+
+/// <summary>
+/// The view the clipboard window opens on.
+/// </summary>
+public enum ClipboardStartupView
+{
+  Clipboard,
+  Common,
+}

@@ -1,0 +1,10 @@
+/*
+ * The view the clipboard window opens on: Clipboard or Common.
+ */
+namespace ValroTra.Clipboard;
+
+public enum ClipboardStartupView
+{
+    Clipboard,
+    Common
+}
