@@ -86,7 +86,7 @@ public sealed class DragAdorner : Adorner
     protected override Size MeasureOverride(Size constraint)
     {
         _visual.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        return base.MeasureOverride(constraint);
+        return AdornedElement.RenderSize;
     }
 
     protected override Size ArrangeOverride(Size finalSize)
