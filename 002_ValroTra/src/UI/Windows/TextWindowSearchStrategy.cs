@@ -24,7 +24,7 @@ internal sealed class TextWindowSearchStrategy : ISearchStrategy
 
     // The bundled assembly contains the internal RegexSearchStrategy, whose constructor
     // receives an already prepared Regex object.
-    private static readonly ConstructorInfo? NativeConstructor = typeof(SearchPanel).Assembly
+    private static readonly ConstructorInfo? NativeConstructor = typeof(ISearchStrategy).Assembly
         .GetType("ICSharpCode.AvalonEdit.Search.RegexSearchStrategy")
         ?.GetConstructor([typeof(Regex), typeof(bool)]);
 
