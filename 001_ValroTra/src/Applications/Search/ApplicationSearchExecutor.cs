@@ -6,6 +6,7 @@
  * shellStart delegate, which defaults to ProcessHelper.StartWithShell.
  */
 using System.Diagnostics;
+using System.IO;
 using ValroTra.Clipboard;
 using ValroTra.UI.Models;
 using ValroTra.UI.Windows;

@@ -15,8 +15,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using Quicker.Domain.Actions;
-using Quicker.Utilities._3rd.Chrome;
+using BrowserBridge;
 using System.Globalization;
 using System.Security.Cryptography;
 
@@ -746,7 +745,7 @@ public sealed class BrowserCatalogSearchProvider : ISearchProvider
                 new ApplicationSearchTarget(
                     ApplicationSearchResultKind.Url,
                     url,
-                    displayName: null))
+                    Query: null))
             {
                 Description = folderDescription.Length == 0 ? url : $"{folderDescription} · {url}",
                 DataType = "浏览器书签",
@@ -789,7 +788,7 @@ public sealed class BrowserCatalogSearchProvider : ISearchProvider
                 new ApplicationSearchTarget(
                     ApplicationSearchResultKind.Url,
                     url,
-                    displayName: null))
+                    Query: null))
             {
                 Description = $"最近访问 {visitedText} · {url}",
                 DataType = "浏览历史",

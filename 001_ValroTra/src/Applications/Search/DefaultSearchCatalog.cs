@@ -49,6 +49,7 @@ internal static class DefaultSearchCatalog
 			{
 				providers.Add(new TextSearchProvider(
 					textItems,
+					includeCurrentClipboard: false,
 					priority: 95));
 			}
 		}
@@ -57,7 +58,7 @@ internal static class DefaultSearchCatalog
 		{
 			providers.Add(new TextSearchProvider(
 				priority: 95,
-				providerId: "clipboard-current",
+				id: "clipboard-current",
 				includeCurrentClipboard: true));
 		}
 

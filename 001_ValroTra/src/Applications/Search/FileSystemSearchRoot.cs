@@ -1,5 +1,3 @@
-using ValroTra.Applications.Configuration;
-
 namespace ValroTra.Applications.Search;
 
 /// <summary>描述参与快速搜索的本地目录及是否包含其子目录。</summary>

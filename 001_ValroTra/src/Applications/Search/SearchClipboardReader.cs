@@ -5,7 +5,6 @@
  * measured from when that read began.
  */
 using System.Windows;
-using ValroTra.Applications.Configuration;
 using System.Diagnostics;
 
 namespace ValroTra.Applications.Search;
@@ -17,8 +16,8 @@ internal sealed class SearchClipboardReader
     /// <summary>
     /// Returns empty when the clipboard holds no Unicode text.
     /// </summary>
-    private static readonly Func<string> ReadText = () => Clipboard.ContainsText(TextDataFormat.UnicodeText)
-        ? Clipboard.GetText(TextDataFormat.UnicodeText)
+    private static readonly Func<string> ReadText = () => System.Windows.Clipboard.ContainsText(TextDataFormat.UnicodeText)
+        ? System.Windows.Clipboard.GetText(TextDataFormat.UnicodeText)
         : string.Empty;
 
     public static SearchClipboardReader Shared { get; } = new();

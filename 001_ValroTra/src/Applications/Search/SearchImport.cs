@@ -6,7 +6,6 @@
  * supplies one of two fixed sets of ready-made reply entries.
  */
 using System.Text.RegularExpressions;
-using ValroTra.Applications.Configuration;
 using ValroTra.Applications.Search;
 
 namespace ValroTra.Applications.Search;

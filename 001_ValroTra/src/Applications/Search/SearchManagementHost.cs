@@ -7,7 +7,6 @@
 using System;
 using System.Threading;
 using System.Windows.Threading;
-using ValroTra.WindowThemes;
 
 namespace ValroTra.Applications.Search;
 

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ValroTra.Clipboard;
 using Microsoft.Win32;
-using Quicker.Public;
 using TabControl = System.Windows.Controls.TabControl;
 
 namespace ValroTra.Applications.Search;

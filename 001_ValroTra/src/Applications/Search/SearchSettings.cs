@@ -9,6 +9,7 @@
  * change notifications.
  */
 using System.IO;
+using ValroTra.Utilities.Extensions;
 
 namespace ValroTra.Applications.Search;
 

@@ -389,7 +389,7 @@ namespace ValroTra.UI.Windows
                 "文件" or "文件夹" => 90,
                 "浏览器书签" => 70,
                 "网址" => 35,
-                "浏览历史" or "网址搜索" => 20,
+                "浏览历史" or "网址搜索" or "网页搜索" => 20,
                 _ => 0
             };
         }
@@ -411,10 +411,11 @@ namespace ValroTra.UI.Windows
                     continue;
                 }
 
-                var adjusted = match;
-                adjusted.Score = Math.Max(1, match.Score + field.ScoreOffset);
-                adjusted.Tier = Math.Min(FuzzyTier, match.Tier + field.TierOffset);
-                match = adjusted;
+                match = match with
+                {
+                    Score = Math.Max(1, match.Score + field.ScoreOffset),
+                    Tier = Math.Min(FuzzyTier, match.Tier + field.TierOffset)
+                };
 
                 if (!best.IsMatch || match.Tier < best.Tier || (match.Tier == best.Tier && match.Score > best.Score) || (match.Tier == best.Tier && match.Score == best.Score && match.Start < best.Start))
                 {

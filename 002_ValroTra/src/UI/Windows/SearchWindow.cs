@@ -29,12 +29,10 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ValroTra.Services;
 using ValroTra.UI.Controls;
 using ValroTra.UI.Input;
 using ValroTra.Utilities.Imaging;
 using ValroTra.Utilities.Win32;
-using ValroTra.UI.Themes;
 using Microsoft.Win32;
 
 namespace ValroTra.UI.Windows;
