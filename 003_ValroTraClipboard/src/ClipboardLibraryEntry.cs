@@ -93,7 +93,7 @@ public sealed class ClipboardLibraryEntry
             data = new DataObject();
             return false;
         }
-        return ClipboardTransferDataBuilder.TryCreate(new CapturedClipboardItem<ClipboardItem>(item), out data);
+        return ClipboardTransferDataBuilder.TryCreate([item], out data);
     }
 
     private static string CreateTitle(ClipboardItem item) => item switch

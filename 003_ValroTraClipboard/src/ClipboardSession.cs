@@ -887,9 +887,10 @@ internal sealed class ClipboardSession : IAsyncDisposable
     internal bool CopyLibraryItem(ClipboardItem item) => TryCopyItems([item], out _);
 
     /// <summary>
-    /// Copies the edited fields into the existing item, and types must match. Changed content
-    /// clears HtmlText. A history item gets a new capture time and moves to where that time sorts,
-    /// while an item found only in groups has its source metadata cleared.
+    /// Copies the edited fields into the existing item, and types must match. Edited HtmlText is
+    /// copied; otherwise changed content clears it. A history item gets a new capture time and
+    /// moves to where that time sorts, while an item found only in groups has its source metadata
+    /// cleared.
     /// </summary>
     internal void ApplyItemEdit(ClipboardItem item, ClipboardItem edited)
     {
@@ -947,7 +948,9 @@ internal sealed class ClipboardSession : IAsyncDisposable
                 throw new ArgumentException("编辑内容的类型与原条目不一致。", nameof(edited));
         }
 
-        if (contentChanged) item.HtmlText = string.Empty;
+        // Edited HTML is kept; otherwise changed content drops the HTML that described the old one.
+        if (!string.Equals(item.HtmlText, edited.HtmlText, StringComparison.Ordinal)) item.HtmlText = edited.HtmlText ?? string.Empty;
+        else if (contentChanged) item.HtmlText = string.Empty;
         if (isHistoryItem)
         {
             item.CapturedAtUtc = DateTime.UtcNow;

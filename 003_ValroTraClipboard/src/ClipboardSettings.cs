@@ -220,19 +220,19 @@ internal sealed class ClipboardSettings
 	public bool AutoSwitchCommonGroupEnabled { get; set; }
 
 	/// <summary>筛选规则。</summary>
-	[JsonProperty(Required = Required.Always)]
+	[JsonProperty(Required = Required.DisallowNull)]
 	public ObservableCollection<ClipboardFilterRule> Filters { get; set; } = CreateDefaultFilters();
 
 	/// <summary>不保存其剪贴板内容的来源程序 exe 绝对路径。</summary>
-	[JsonProperty(Required = Required.Always)]
+	[JsonProperty(Required = Required.DisallowNull)]
 	public ObservableCollection<string> IgnoredSourceExePaths { get; set; } = new();
 
 	/// <summary>当来源程序成为被切换窗口时，自动选中的常用分组规则。</summary>
-	[JsonProperty(Required = Required.Always)]
+	[JsonProperty(Required = Required.DisallowNull)]
 	public ObservableCollection<CommonGroupAutoSwitchRule> AutoSwitchCommonGroupRules { get; set; } = new();
 
 	/// <summary>用户保存的常用搜索条件。</summary>
-	[JsonProperty(Required = Required.Always)]
+	[JsonProperty(Required = Required.DisallowNull)]
 	public ObservableCollection<ClipboardSearchPreset> SearchPresets { get; set; } = new();
 
 	/// <summary>最大记录条数（100～3000）。</summary>
@@ -251,7 +251,7 @@ internal sealed class ClipboardSettings
 	public bool ClipboardPetEnabled { get; set; } = true;
 
 	/// <summary>桌宠设置。</summary>
-	[JsonProperty(Required = Required.Always)]
+	[JsonProperty(Required = Required.DisallowNull)]
 	public ClipboardPetSettings ClipboardPetSettings { get; set; } = new();
 
 	/// <summary>上次收起时的窗口位置。</summary>

@@ -280,7 +280,7 @@ public static class ClipboardWindowHost
             ClipboardPasteResult result = await session.PasteItemsAsync(
                 [item],
                 session.CaptureQuickPasteTargetHwnd(),
-                activateWindow: false);
+                activateTarget: false);
             if (result != ClipboardPasteResult.Success)
             {
                 AppHelper.ShowWarning($"粘贴未完成：{result}");
@@ -558,9 +558,9 @@ public static class ClipboardWindowHost
                         return;
                     }
 
-                    // A Show gesture creates the window when needed; other gesture kinds reach
+                    // A Down gesture creates the window when needed; other gesture kinds reach
                     // only a window that already exists.
-                    if (gesture.Kind == ClipboardWinVGestureKind.Show)
+                    if (gesture.Kind == ClipboardWinVGestureKind.Down)
                     {
                         (_window ?? EnsureWindow(ClipboardStartupView.Clipboard)).HandleWinVGesture(gesture);
                     }
@@ -631,13 +631,15 @@ public static class ClipboardWindowHost
 
     /// <summary>
     /// async void event handler: every failure except OutOfMemoryException becomes a warning, so
-    /// none escapes onto the dispatcher. After a failed stop the session stays attached.
+    /// none escapes onto the dispatcher. After a failed stop the session stays attached and the
+    /// program keeps running; a successful stop ends the program.
     /// </summary>
     private static async void OnWindowExitRequested(object? sender, EventArgs e)
     {
         try
         {
             await StopAsync().ConfigureAwait(true);
+            System.Windows.Application.Current?.Shutdown();
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -1,11 +1,11 @@
 /*
- * Phases of a WinV gesture: it starts, advances, is released or is canceled.
+ * Phases of a WinV gesture: the key goes down, advances, is released or is canceled.
  */
 namespace ValroTra.Clipboard.Services;
 
 internal enum ClipboardWinVGestureKind
 {
-    Started,
+    Down,
     Advance,
     Released,
     Canceled

@@ -12,7 +12,6 @@ using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
-using ValroTra.Clipboard.Models;
 using ValroTra.Clipboard.Services;
 using ValroTra.UI.Commands;
 
@@ -232,6 +231,7 @@ internal sealed class ClipboardItemEditSession : INotifyPropertyChanged, IDispos
         _isApplying = true;
         try {
             var updatedItem = ClipboardItemSnapshot.Create(sourceItem);
+            updatedItem.HtmlText = HtmlText;
             switch (updatedItem) {
                 case TextClipboardItem text:
                     text.Title = Title;
