@@ -7,6 +7,7 @@
  * rather than stored.
  */
 using Newtonsoft.Json;
+using System.IO;
 
 namespace ValroTra.Clipboard;
 

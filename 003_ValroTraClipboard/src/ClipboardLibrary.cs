@@ -6,6 +6,7 @@
  * the results and builds the entries. Cancellation is checked before each stage and on every item,
  * so a cancelled read throws instead of returning a partial list.
  */
+using System.IO;
 using ValroTra.Clipboard.Services;
 using ValroTra.Clipboard.Storage;
 

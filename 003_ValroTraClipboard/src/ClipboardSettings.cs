@@ -198,7 +198,7 @@ internal sealed class ClipboardSettings
 		// loading only the first object.
 		while (reader.Read())
 		{
-			if (reader.TokenType != JsonToken.EndOfFile)
+			if (reader.TokenType != JsonToken.None)
 			{
 				throw new JsonSerializationException("设置包含多段 JSON 内容。");
 			}

@@ -5,6 +5,7 @@
  * whether an item is new. When it is not new, UpdateDuplicate copies the fresh capture's data onto
  * the existing entry.
  */
+using System.IO;
 using System.Collections.ObjectModel;
 
 namespace ValroTra.Clipboard.Services;

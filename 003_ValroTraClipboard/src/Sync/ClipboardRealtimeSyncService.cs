@@ -6,7 +6,6 @@
  * order, so texts reach the host one at a time and in capture order. Status reports the current
  * preferences with the outcome of the last send and receive.
  */
-using System.IO;
 using System.Threading.Channels;
 
 namespace ValroTra.Clipboard.Sync;
@@ -73,7 +72,8 @@ internal sealed class ClipboardRealtimeSyncService : IDisposable
     {
         var options = _options;
         if (!options.Enabled || options.SendTextAsync is null || _lifetime.IsCancellationRequested) return false;
-        var processName = string.IsNullOrWhiteSpace(sourceProcessPath) ? null : Path.GetFileName(sourceProcessPath.Trim());
+        // The file name alone goes out, split on either slash like the search document's process name.
+        var processName = sourceProcessPath?.Split(['\\', '/']).Last().Trim();
         var syncText = new ClipboardSyncText(
             Guid.NewGuid().ToString("N"),
             options.SourceDevice,
