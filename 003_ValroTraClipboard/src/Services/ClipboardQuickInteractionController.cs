@@ -646,10 +646,10 @@ internal sealed class ClipboardQuickInteractionController : IDisposable
             if (!IsCurrentPaste(epoch, cancellation)) return;
             // Quick pastes pass CheckBeforePaste against target and baseline first; only normal,
             // non-release pastes ask the paste call to activate the target.
-            var result = quick ? _model.Session.CheckBeforePaste(target, initialClipboardSequence.GetValueOrDefault(), _getForegroundRoot) : ClipboardPasteResult.Succeeded;
-            if (result == ClipboardPasteResult.Succeeded) result = await (releaseCommit ? _releasePasteItems : _pasteItems)(items, target, !releaseCommit && !quick, initialClipboardSequence, cancellation.Token);
+            var result = quick ? _model.Session.CheckBeforePaste(target, initialClipboardSequence.GetValueOrDefault(), _getForegroundRoot) : ClipboardPasteResult.Success;
+            if (result == ClipboardPasteResult.Success) result = await (releaseCommit ? _releasePasteItems : _pasteItems)(items, target, !releaseCommit && !quick, initialClipboardSequence, cancellation.Token);
             if (!IsCurrentPaste(epoch, cancellation)) return;
-            if (result != ClipboardPasteResult.Succeeded)
+            if (result != ClipboardPasteResult.Success)
             {
                 var retryWithClipboard = result is ClipboardPasteResult.ClipboardChanged or ClipboardPasteResult.ClipboardWriteFailed or ClipboardPasteResult.ClipboardVerificationUnavailable or ClipboardPasteResult.ClipboardStateUnavailable;
                 // Release pastes, and quick pastes whose clipboard failed or whose foreground is

@@ -1611,6 +1611,7 @@ public partial class ClipboardWindow : Window
             if (!Mouse.Capture(this, CaptureMode.SubTree))
             {
                 window.Close();
+                _pendingTearOffItem = null;
                 return;
             }
 
@@ -1777,7 +1778,7 @@ public partial class ClipboardWindow : Window
                         GetContextMenuItems(),
                         viewModel is { IsCommonView: true, IsCommonOverviewVisible: false }
                             ? ClipboardItemMenuScope.Common
-                            : ClipboardItemMenuScope.Clipboard));
+                            : ClipboardItemMenuScope.History));
                 menu.Closed -= ClipboardItemContextMenu_Closed;
                 menu.Closed += ClipboardItemContextMenu_Closed;
             }
@@ -2100,6 +2101,58 @@ public partial class ClipboardWindow : Window
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        private void ManagePanelButton_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.IsManagePanelVisible = !ViewModel.IsManagePanelVisible;
+        }
+
+        private void OverviewToggleButton_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.IsCommonOverviewExpanded = !ViewModel.IsCommonOverviewExpanded;
+        }
+
+        /// <summary>
+        /// A click on a group button shows that group in the common view.
+        /// </summary>
+        private void CommonGroupButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button { DataContext: CommonGroup group })
+            {
+                return;
+            }
+
+            ViewModel.SelectedCommonGroup = group;
+            ViewModel.MainViewMode = ClipboardWindowViewModel.CommonViewMode;
+            FocusClipboardList();
+        }
+
+        /// <summary>
+        /// The options button opens its menu below itself and is unchecked again when it closes.
+        /// </summary>
+        private void GroupOptionsButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (GroupOptionsButton.ContextMenu is not { } menu)
+            {
+                return;
+            }
+
+            menu.DataContext = DataContext;
+            menu.PlacementTarget = GroupOptionsButton;
+            menu.Placement = PlacementMode.Bottom;
+            menu.Opened -= ContextMenu_Opened;
+            menu.Opened += ContextMenu_Opened;
+            menu.Closed -= ContextMenu_Closed;
+            menu.Closed += ContextMenu_Closed;
+            menu.Closed -= GroupOptionsMenu_Closed;
+            menu.Closed += GroupOptionsMenu_Closed;
+            menu.IsOpen = GroupOptionsButton.IsChecked == true;
+        }
+
+        private void GroupOptionsMenu_Closed(object sender, RoutedEventArgs e)
+        {
+            GroupOptionsButton.IsChecked = false;
         }
 
         private void CollapseButton_Click(object sender, RoutedEventArgs e)
@@ -2539,7 +2592,7 @@ public partial class ClipboardWindow : Window
                 }
 
                 var operation = GetComboBoxTag(SearchFilterOperatorComboBox);
-                if (!TryBuildSearchFieldTerm(field, operation, value, out var fieldTerm, out var validationError))
+                if (!ClipboardSearchTerms.TryBuildSearchFieldTerm(field, operation, value, out var fieldTerm, out var validationError))
                 {
                     AppHelper.ShowWarning(validationError ?? "筛选条件无效。");
                     return;
@@ -2740,83 +2793,6 @@ public partial class ClipboardWindow : Window
             return comboBox.SelectedItem is ComboBoxItem item
                 ? item.Tag as string ?? string.Empty
                 : string.Empty;
-        }
-
-        /// <summary>
-        /// Checks run before any term is built: no regex on length or time, comparisons only on
-        /// length or time, length must be an integer, time must parse relative to now. Examples:
-        /// process contains a b gives process:"a b"; captured lte now-3d gives
-        /// captured:&lt;=now-3d; regex gives field~"value".
-        /// </summary>
-        private static bool TryBuildSearchFieldTerm(
-            string field,
-            string operation,
-            string value,
-            out string term,
-            out string? error)
-        {
-            term = string.Empty;
-            error = null;
-
-            if (operation == "regex" && (field is "length" or "captured" or "capturedAtUtc"))
-            {
-                error = "该字段不支持正则条件。";
-                return false;
-            }
-            if ((operation is "lt" or "lte" or "gt" or "gte")
-                && field is not ("length" or "captured" or "capturedAtUtc"))
-            {
-                error = "小于和大于只适用于文本长度或捕获时间。";
-                return false;
-            }
-            if (field == "length" && !int.TryParse(value, out _))
-            {
-                error = "文本长度必须是整数。";
-                return false;
-            }
-            if (field is "captured" or "capturedAtUtc"
-                && !ClipboardQueryParser.TryParseCapturedTime(value, DateTime.UtcNow, out _))
-            {
-                error = "捕获时间必须是 UTC ISO 8601 日期时间，或相对时间 now-Ns、now-Nm、now-Nh、now-Nd、now-Nw；不接受秒/毫秒时间戳。";
-                return false;
-            }
-
-            term = operation switch
-            {
-                "contains" => field + ":" + QuoteSearchValue(value),
-                "equals" => field + ":=" + QuoteSearchValue(value),
-                "notEquals" => field + ":!=" + QuoteSearchValue(value),
-                "regex" => field + "~" + QuoteSearchValue(value),
-                "lt" => field + ":<" + QuoteComparisonValue(value),
-                "lte" => field + ":<=" + QuoteComparisonValue(value),
-                "gt" => field + ":>" + QuoteComparisonValue(value),
-                "gte" => field + ":>=" + QuoteComparisonValue(value),
-                _ => field + ":" + QuoteSearchValue(value)
-            };
-            return true;
-        }
-
-        /// <summary>
-        /// Comparison values stay bare so numbers and times read plainly; only values with
-        /// whitespace are quoted.
-        /// </summary>
-        private static string QuoteComparisonValue(string value)
-        {
-            return value.Any(char.IsWhiteSpace)
-                ? QuoteSearchValue(value)
-                : value;
-        }
-
-        /// <summary>
-        /// Backslashes are doubled before quotes are escaped; the other order would double the
-        /// backslashes just added for quotes. E.g. a"b\c becomes "a\"b\\c".
-        /// </summary>
-        private static string QuoteSearchValue(string value)
-        {
-            var escaped = value
-                .Replace("\\", "\\\\", StringComparison.Ordinal)
-                .Replace("\"", "\\\"", StringComparison.Ordinal);
-            return "\"" + escaped + "\"";
         }
 
         /// <summary>
@@ -3451,7 +3427,7 @@ public partial class ClipboardWindow : Window
 
             HideInsertionLine();
             // Falls back to a fixed blue when the resource is missing or not a brush.
-            var brush = FindResource("StrongSelectionBrush") as System.Windows.Media.Brush
+            var brush = TryFindResource("StrongSelectionBrush") as System.Windows.Media.Brush
                         ?? System.Windows.Media.Brushes.DodgerBlue;
             _insertionLineAdorner = InsertionLineAdorner.Attach(
                 target,
