@@ -170,7 +170,7 @@ internal sealed partial class ClipboardPetWindow : Window
         WindowHelper.SetLocation(this,
             string.IsNullOrWhiteSpace(_initialState.Position)
                 ? WindowLocation.TopCenter
-                : WindowLocation.Unspecified,
+                : WindowLocation.Absolute,
             _initialState.Position);
     }
 
@@ -299,8 +299,8 @@ internal sealed partial class ClipboardPetWindow : Window
             RaisePendingSingleClick();
         }
 
-        if (!NativeMethods.GetCursorPos(ref _dragStartCursor) ||
-            !NativeMethods.GetWindowRect(Handle, ref _dragStartBounds))
+        if (!NativeMethods.GetCursorPos(out _dragStartCursor) ||
+            !NativeMethods.GetWindowRect(Handle, out _dragStartBounds))
         {
             return;
         }
@@ -332,7 +332,7 @@ internal sealed partial class ClipboardPetWindow : Window
         }
 
         POINT cursor = default;
-        if (!NativeMethods.GetCursorPos(ref cursor))
+        if (!NativeMethods.GetCursorPos(out cursor))
         {
             return;
         }
@@ -553,7 +553,7 @@ internal sealed partial class ClipboardPetWindow : Window
     private void Window_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         POINT cursor = default;
-        if (!NativeMethods.GetCursorPos(ref cursor))
+        if (!NativeMethods.GetCursorPos(out cursor))
         {
             return;
         }
@@ -575,7 +575,7 @@ internal sealed partial class ClipboardPetWindow : Window
         var target = Math.Clamp(value, MinimumScale, MaximumScale);
         RECT bounds = default;
         if (Math.Abs(target - _petScale) < 0.0001 ||
-            !NativeMethods.GetWindowRect(Handle, ref bounds) || bounds.IsEmpty)
+            !NativeMethods.GetWindowRect(Handle, out bounds) || bounds.IsEmpty)
         {
             return;
         }
@@ -586,7 +586,7 @@ internal sealed partial class ClipboardPetWindow : Window
         Dispatcher.BeginInvoke(() =>
         {
             RECT current = default;
-            if (!NativeMethods.GetWindowRect(Handle, ref current))
+            if (!NativeMethods.GetWindowRect(Handle, out current))
             {
                 return;
             }
@@ -607,7 +607,7 @@ internal sealed partial class ClipboardPetWindow : Window
     internal void EnsureVisibleAndTopmost()
     {
         RECT bounds = default;
-        if (!IsVisible || !WindowHelper.TryGetWindowBounds(Handle, ref bounds))
+        if (!IsVisible || !WindowHelper.TryGetWindowBounds(Handle, out bounds))
         {
             return;
         }
@@ -686,7 +686,7 @@ internal static class ClipboardPetWindowStateStore
 
         RECT bounds = default;
         var hasBounds = WindowHelper.TryGetWindowBounds(
-            new WindowInteropHelper(window).Handle, ref bounds);
+            new WindowInteropHelper(window).Handle, out bounds);
         if (!hasBounds && selectedPetId is null)
         {
             return;

@@ -352,7 +352,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         // The menu is configured for this item on every opening, with Recent as its scope.
         _itemMenuController.Configure(
             menu,
-            new ClipboardItemMenuContext(owner, clipboardItem, () => clipboardItem, ClipboardItemMenuScope.Recent));
+            new ClipboardItemMenuContext(owner, clipboardItem, [clipboardItem], ClipboardItemMenuScope.Recent));
     }
 
     private void ClipboardItemContextMenu_Closed(object sender, RoutedEventArgs e)
