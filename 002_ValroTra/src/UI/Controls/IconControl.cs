@@ -8,6 +8,7 @@
  * that is 0, and drawn once it arrives; a newer Icon cancels the older load. Without a size of its
  * own the control measures 16 by 16.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
