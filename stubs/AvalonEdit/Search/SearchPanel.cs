@@ -167,13 +167,13 @@ public class SearchPanel : Control
     {
         var textBox = _textArea?.TextBox;
         var results = FindAllResults();
-        if (textBox == null || results.Length == 0)
+        if (textBox == null || results is not { Length: > 0 })
         {
             return;
         }
 
         var after = textBox.SelectionStart + textBox.SelectionLength;
-        SelectResult(results.FirstOrDefault(r => r.Offset >= after && r.Length > 0 && !(r.Offset == textBox.SelectionStart && r.Length == textBox.SelectionLength)) ?? results[0]);
+        SelectResult(results.FirstOrDefault(r => r.Offset >= after) ?? results[0]);
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public class SearchPanel : Control
     {
         var textBox = _textArea?.TextBox;
         var results = FindAllResults();
-        if (textBox == null || results.Length == 0)
+        if (textBox == null || results is not { Length: > 0 })
         {
             return;
         }
@@ -195,34 +195,31 @@ public class SearchPanel : Control
 
     private void UpdateSearch()
     {
-        string? error = null;
         strategy = null;
-        if (!string.IsNullOrEmpty(SearchPattern))
+        try
         {
-            try
+            if (!string.IsNullOrEmpty(SearchPattern))
             {
                 strategy = SearchStrategyFactory.Create(SearchPattern, !MatchCase, WholeWords, UseRegex ? SearchMode.RegexSearch : SearchMode.Normal);
             }
-            catch (SearchPatternException exception)
-            {
-                error = exception.Message;
-            }
+
+            SearchOptionsChanged?.Invoke(this, new SearchOptionsChangedEventArgs(SearchPattern, MatchCase, UseRegex, WholeWords));
+        }
+        catch (SearchPatternException exception)
+        {
+            ShowMessage(Localization.ErrorText + exception.Message);
+            return;
         }
 
-        SearchOptionsChanged?.Invoke(this, new SearchOptionsChangedEventArgs(SearchPattern, MatchCase, UseRegex, WholeWords));
-        if (error != null)
-        {
-            ShowMessage(Localization.ErrorText + error);
-        }
-        else if (!IsClosed)
+        if (!IsClosed)
         {
             DoSearch(changeSelection: true);
         }
     }
 
     /// <summary>
-    /// Counts the results, says so when there are none, and while typing selects the first
-    /// result at or after the selection's start.
+    /// Says when there are no results, and while typing selects the first result at or after
+    /// the selection's start.
     /// </summary>
     private void DoSearch(bool changeSelection)
     {
@@ -232,14 +229,9 @@ public class SearchPanel : Control
             return;
         }
 
-        ISearchResult[] results;
-        try
+        var results = FindAllResults();
+        if (results == null)
         {
-            results = FindAllResults();
-        }
-        catch (SearchPatternException exception)
-        {
-            ShowMessage(Localization.ErrorText + exception.Message);
             return;
         }
 
@@ -251,7 +243,10 @@ public class SearchPanel : Control
         }
     }
 
-    private ISearchResult[] FindAllResults()
+    /// <summary>
+    /// Null when the pattern can't be searched for; the error is then shown.
+    /// </summary>
+    private ISearchResult[]? FindAllResults()
     {
         var document = _textArea?.Document;
         if (document == null || strategy == null || string.IsNullOrEmpty(SearchPattern))
@@ -259,7 +254,15 @@ public class SearchPanel : Control
             return [];
         }
 
-        return strategy.FindAll(document, 0, document.TextLength).ToArray();
+        try
+        {
+            return strategy.FindAll(document, 0, document.TextLength).ToArray();
+        }
+        catch (SearchPatternException exception)
+        {
+            ShowMessage(Localization.ErrorText + exception.Message);
+            return null;
+        }
     }
 
     private void SelectResult(ISearchResult result)
