@@ -45,6 +45,7 @@ public class SearchPanel : Control
     {
         HorizontalAlignment = HorizontalAlignment.Right;
         VerticalAlignment = VerticalAlignment.Top;
+        Margin = new Thickness(0, 2, SystemParameters.VerticalScrollBarWidth + 2, 0);
         Visibility = Visibility.Collapsed;
         Focusable = false;
         _textAreaCommands =
@@ -55,6 +56,9 @@ public class SearchPanel : Control
             new CommandBinding(ApplicationCommands.Find, (_, e) => Execute(Open, e)),
         ];
         CommandBindings.AddRange(_textAreaCommands);
+        // In the search box, Enter goes to the next result and Shift+Enter to the previous one.
+        InputBindings.Add(new KeyBinding(SearchCommands.FindNext, Key.Enter, ModifierKeys.None));
+        InputBindings.Add(new KeyBinding(SearchCommands.FindPrevious, Key.Enter, ModifierKeys.Shift));
     }
 
     public event EventHandler<SearchOptionsChangedEventArgs>? SearchOptionsChanged;
