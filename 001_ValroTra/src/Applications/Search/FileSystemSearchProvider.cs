@@ -152,7 +152,7 @@ public sealed class FileSystemSearchProvider : ISearchProvider
             Description = recent ? "最近使用 · " + path : path,
             DataType = isFolder ? "文件夹" : "文件",
             Hint = "打开",
-            Icon = isFolder ? "fa:Regular_Folder:#B58B48" : "fa:Regular_File:#5D7694",
+            Icon = isFolder ? "fa:Regular_FolderOpen:#B58B48" : "fa:Regular_FileAlt:#5D7694",
             StableKey = "file:" + path,
             Keywords = [name]
         };
