@@ -24,7 +24,7 @@ namespace ValroTra.UI.Windows
         /// <summary>
         /// 输入为空且未提供自定义错误文案时使用的默认提示。
         /// </summary>
-        private const string DefaultRequiredErrorMessage = "请输入内容。";
+        internal const string DefaultRequiredErrorMessage = "请输入内容。";
 
         /// <summary>
         /// 打开对话框时传入的选项。
@@ -315,36 +315,11 @@ namespace ValroTra.UI.Windows
             // runs before the validator, so a required dialog never passes blank text to it.
             ClearValidationError();
 
-            var value = TextValue;
-            // Whitespace-only text such as three spaces counts as empty here. Accepted text is
-            // returned untrimmed.
-            if (_options.IsRequired && string.IsNullOrWhiteSpace(value))
+            var error = _options.GetValidationError(TextValue);
+            if (error is not null)
             {
-                ShowValidationError(NormalizeText(_options.RequiredErrorMessage, DefaultRequiredErrorMessage));
+                ShowValidationError(error);
                 return;
-            }
-
-            if (_options.Validator is not null)
-            {
-                string? error;
-                try
-                {
-                    error = _options.Validator(value);
-                }
-                catch (Exception)
-                {
-                    // An exception from the caller's validator becomes a generic message instead
-                    // of escaping the event handler, and the dialog stays open.
-                    ShowValidationError("无法验证输入内容，请重试。");
-                    return;
-                }
-
-                // A validator result that is null, empty or whitespace means the input passes.
-                if (!string.IsNullOrWhiteSpace(error))
-                {
-                    ShowValidationError(error);
-                    return;
-                }
             }
 
             // Assigning DialogResult on a modal window closes it, and ShowDialog then returns

@@ -26,7 +26,7 @@ namespace ValroTra.UI.Windows
         /// <summary>
         /// 返回空字符串或 null 表示通过；返回非空文本会阻止关闭对话框并显示消息。
         /// </summary>
-        public Func<string, string>? Validator { get; set; }
+        public Func<string, string?>? Validator { get; set; }
 
         public int MaxLength { get; set; }
 
@@ -37,5 +37,41 @@ namespace ValroTra.UI.Windows
         public string CancelButtonText { get; set; } = "取消";
 
         public TextInputDialogMode Mode { get; set; }
+
+        /// <summary>
+        /// 依次执行必填检查和校验器，返回要显示的错误文案；输入通过时返回 <c>null</c>。
+        /// </summary>
+        /// <param name="value">当前输入的文本。</param>
+        /// <returns>错误文案，或 <c>null</c>。</returns>
+        internal string? GetValidationError(string value)
+        {
+            // Whitespace-only text such as three spaces counts as empty here. Accepted text is
+            // returned untrimmed. The required check runs before the validator, so a required
+            // dialog never passes blank text to it.
+            if (IsRequired && string.IsNullOrWhiteSpace(value))
+            {
+                return string.IsNullOrWhiteSpace(RequiredErrorMessage) ? TextInputDialog.DefaultRequiredErrorMessage : RequiredErrorMessage;
+            }
+
+            if (Validator is null)
+            {
+                return null;
+            }
+
+            string? error;
+            try
+            {
+                error = Validator(value);
+            }
+            catch (Exception)
+            {
+                // An exception from the caller's validator becomes a generic message instead of
+                // escaping the event handler, and the dialog stays open.
+                return "无法验证输入内容，请重试。";
+            }
+
+            // A validator result that is null, empty or whitespace means the input passes.
+            return string.IsNullOrWhiteSpace(error) ? null : error;
+        }
     }
 }

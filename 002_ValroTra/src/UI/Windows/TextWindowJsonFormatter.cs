@@ -71,9 +71,9 @@ internal static class TextWindowJsonFormatter
     }
 
     /// <summary>
-    /// Returns true only when the first token opens an object or array and the matching close at
-    /// depth 0 is the last token. For example, "[1,2,]" passes because trailing commas are allowed,
-    /// while "[1] 2" fails.
+    /// Returns true only when the first token opens an object or array and nothing but comments
+    /// follows the matching close at depth 0. For example, "[1,2,]" and "[1] // c" pass because
+    /// trailing commas and comments are allowed, while "[1] 2" fails.
     /// </summary>
     private static bool ProcessTokens(ReadOnlySpan<byte> utf8, JsonTextWriter? writer)
     {
@@ -88,8 +88,14 @@ internal static class TextWindowJsonFormatter
             return false;
         }
 
+        var rootClosed = false;
         do
         {
+            if (rootClosed && reader.TokenType != JsonTokenType.Comment)
+            {
+                return false;
+            }
+
             switch (reader.TokenType)
             {
                 case JsonTokenType.StartObject:
@@ -138,15 +144,15 @@ internal static class TextWindowJsonFormatter
             }
 
             // Depth 0 on an end token means the root has just closed, and any further token read
-            // after it makes the result false.
+            // after it, other than a comment, makes the result false.
             if (reader.CurrentDepth == 0 && (reader.TokenType == JsonTokenType.EndObject || reader.TokenType == JsonTokenType.EndArray))
             {
-                return !reader.Read();
+                rootClosed = true;
             }
         } while (reader.Read());
 
-        // Reached only when the tokens run out before the root closes.
-        return false;
+        // False only when the tokens run out before the root closes.
+        return rootClosed;
     }
 
     private static bool IsInvalidContent(Exception exception)
