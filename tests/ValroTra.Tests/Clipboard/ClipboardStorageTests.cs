@@ -1,0 +1,116 @@
+using System.IO;
+using System.Text;
+using ValroTra.Clipboard;
+using ValroTra.Clipboard.Services;
+using ValroTra.Clipboard.Storage;
+
+namespace ValroTra.Tests.Clipboard;
+
+public sealed class ClipboardStorageTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "ValroTraClipboardTests", Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public void Store_ReadsDefaultsAndRejectsInvalidUtf8()
+    {
+        using var store = new ClipboardFileStateStore(_root);
+        Assert.Equal("[]", store.ReadState("clipboard", "[]"));
+
+        Directory.CreateDirectory(_root);
+        File.WriteAllBytes(store.GetStateFilePath("clipboard"), [0x5B, 0xFF, 0x5D]);
+        Assert.Throws<DecoderFallbackException>(() => store.ReadState("clipboard", "[]"));
+        Assert.Throws<ArgumentException>(() => store.GetStateFilePath("../x"));
+
+        var imagePath = store.CreateImagePath();
+        Assert.Equal(store.ImageDirectory, Path.GetDirectoryName(imagePath));
+        Assert.Equal(".png", Path.GetExtension(imagePath));
+        Assert.NotEqual(imagePath, store.CreateImagePath());
+    }
+
+    [Fact]
+    public void Store_BacksUpAndCleansRecoveryCopies()
+    {
+        using var store = new ClipboardFileStateStore(_root);
+        store.WriteState("clipboard", "[{\"ImagePath\":\"x.png\"}]");
+
+        var backup = store.BackupStateFile("clipboard");
+        store.WriteState("clipboard", "[]");
+
+        Assert.True(File.Exists(backup));
+        Assert.Equal("[{\"ImagePath\":\"x.png\"}]", Assert.Single(store.ReadRecoveryStateJson()));
+        store.CleanupRecoveryFiles();
+        Assert.Empty(store.ReadRecoveryStateJson());
+    }
+
+    [Fact]
+    public void ImageLeases_KeepFileUntilLastRelease()
+    {
+        using var store = new ClipboardFileStateStore(_root);
+        var service = new ClipboardImageLifecycleService(store);
+        var path = CreateImage(store);
+        var released = new List<string>();
+
+        var first = service.AcquireReference(path, released.Add);
+        var second = service.AcquireReference(path, released.Add);
+        service.DeleteFileIfUnreferenced(path, [], []);
+        Assert.True(File.Exists(path));
+
+        first!.Dispose();
+        first.Dispose();
+        Assert.Empty(released);
+        second!.Dispose();
+        Assert.Equal(path, Assert.Single(released));
+        service.DeleteFileIfUnreferenced(released[0], [], []);
+        Assert.False(File.Exists(path));
+        Assert.Null(service.AcquireReference(Path.Combine(_root, "elsewhere.png"), released.Add));
+    }
+
+    [Fact]
+    public void CleanupOrphans_DeletesOnlyUnreferencedManagedImages()
+    {
+        using var store = new ClipboardFileStateStore(_root);
+        var service = new ClipboardImageLifecycleService(store);
+        var live = CreateImage(store);
+        var saved = CreateImage(store);
+        var orphan = CreateImage(store);
+        var nested = Path.Combine(store.ImageDirectory, "sub", "keep.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(nested)!);
+        File.WriteAllBytes(nested, [1]);
+        store.WriteState("clipboard", ClipboardHistoryJson.WriteItems([new ImageClipboardItem { ImagePath = saved }]));
+        var group = new CommonGroup { Items = [new ImageClipboardItem { ImagePath = live }] };
+
+        service.CleanupOrphans([], [group]);
+
+        Assert.True(File.Exists(live));
+        Assert.True(File.Exists(saved));
+        Assert.True(File.Exists(nested));
+        Assert.False(File.Exists(orphan));
+    }
+
+    [Fact]
+    public void Collection_WaitsWhileSavesArePending()
+    {
+        using var store = new ClipboardFileStateStore(_root);
+        var canCollect = false;
+        var service = new ClipboardImageLifecycleService(store, () => canCollect);
+        var path = CreateImage(store);
+
+        service.DeleteFileIfUnreferenced(path, [], []);
+        Assert.True(File.Exists(path));
+        canCollect = true;
+        service.CollectPending([], []);
+        Assert.False(File.Exists(path));
+    }
+
+    private static string CreateImage(ClipboardFileStateStore store)
+    {
+        var path = store.CreateImagePath();
+        File.WriteAllBytes(path, [1, 2, 3]);
+        return path;
+    }
+}
