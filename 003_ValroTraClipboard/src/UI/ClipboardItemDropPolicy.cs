@@ -75,7 +75,7 @@ internal static class ClipboardItemDropPolicy
 
         // Repeated references in the drag collapse to one, keeping their first-seen order.
         var droppedItems = draggedItems
-            .Distinct(System.Collections.Generic.ReferenceEqualityComparer.Instance)
+            .Distinct<ClipboardItem>(System.Collections.Generic.ReferenceEqualityComparer.Instance)
             .ToArray();
         if (history != null)
         {
