@@ -74,6 +74,11 @@ public sealed class XfyunVoiceInputOptions
         VadEndSilenceMilliseconds < ContinuousSegmentationThresholdMilliseconds;
 
     /// <summary>
+    /// 讯飞流式听写服务地址，默认为讯飞开放平台的听写接口。
+    /// </summary>
+    public Uri ServiceUri { get; init; } = new("wss://iat-api.xfyun.cn/v2/iat");
+
+    /// <summary>
     /// 语音输入弹窗所有者窗口。
     /// </summary>
     public Window? Owner { get; init; }
@@ -88,6 +93,7 @@ public sealed class XfyunVoiceInputOptions
         // The required modifier only forces Credentials to be assigned, and the value assigned can
         // still be null, so it is checked again here.
         ArgumentNullException.ThrowIfNull(Credentials);
+        ArgumentNullException.ThrowIfNull(ServiceUri);
         if (string.IsNullOrWhiteSpace(Language))
         {
             throw new ArgumentException("识别语言不能为空。", nameof(Language));

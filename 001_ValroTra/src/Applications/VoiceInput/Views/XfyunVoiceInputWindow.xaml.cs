@@ -95,7 +95,7 @@ namespace ValroTra.Applications.VoiceInput.Views
 		private HwndSource? _windowSource;
 
 		// 用户确认或取消后的最终结果。
-		public XfyunVoiceInputResult Result { get; private set; } = new(false, string.Empty);
+		public XfyunVoiceInputResult Result { get; private set; } = new(false, string.Empty, null);
 
 		// 初始化讯飞语音输入窗口。
 		// options 是讯飞语音输入窗口所需的配置或运行时数据
@@ -291,7 +291,7 @@ namespace ValroTra.Applications.VoiceInput.Views
 			// The router is told up front whether segments continue after an endpoint, before any
 			// channel is attached.
 			_segmentAudioRouter.StartSession(_options.ContinuesAfterEndpoint);
-			Result = new XfyunVoiceInputResult(false, string.Empty);
+			Result = new XfyunVoiceInputResult(false, string.Empty, null);
 			SetStatus("正在连接讯飞语音服务...");
 			IAudioFrameSource? audioSource = null;
 			try
