@@ -71,19 +71,33 @@ internal sealed class TextPreviewEditSession : IDisposable
         _editor.VerifyAccess();
         // Nothing is written unless editing has begun and the editor reports changes.
         if (!IsModified) return;
-        var text = _editor.Text;
-        var encodedText = _encoding.GetBytes(text);
+        // Becomes the baseline for the next save's comparison.
+        _savedBytes = WriteIfUnchanged(_path, _editor.Text, _encoding, _preamble, _savedBytes);
+        HasSaved = true;
+        _editor.IsModified = false;
+
+        // Raised only after a successful write; an early return or an exception skips it.
+        StateChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// Writes the preamble and the encoded text over the file at path when the file still holds
+    /// savedBytes, and returns the bytes written.
+    /// </summary>
+    internal static byte[] WriteIfUnchanged(string path, string text, Encoding encoding, byte[] preamble, byte[] savedBytes)
+    {
+        var encodedText = encoding.GetBytes(text);
         // The new contents are the preamble followed by the encoded text; a 3-byte preamble and 10
         // encoded bytes give 13 bytes.
-        var updatedBytes = new byte[_preamble.Length + encodedText.Length];
-        _preamble.CopyTo(updatedBytes, 0);
-        encodedText.CopyTo(updatedBytes, _preamble.Length);
+        var updatedBytes = new byte[preamble.Length + encodedText.Length];
+        preamble.CopyTo(updatedBytes, 0);
+        encodedText.CopyTo(updatedBytes, preamble.Length);
 
         // The temporary file sits in the target's folder and has a random GUID in its name, so
         // CreateNew does not collide with an existing file.
         var backupPath = Path.Combine(
-            Path.GetDirectoryName(_path)!,
-            $".{Path.GetFileName(_path)}.{Guid.NewGuid():N}.tmp");
+            Path.GetDirectoryName(path)!,
+            $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
         try
         {
             // Written and flushed to disk before the target is checked, so the swap moves complete
@@ -96,23 +110,19 @@ internal sealed class TextPreviewEditSession : IDisposable
             // This handle stays open through File.Replace; its sharing mode lets others read and
             // delete the file meanwhile.
             using var stream = new FileStream(
-                _path,
+                path,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read | FileShare.Delete);
             // Any length or byte difference from the last known contents aborts the save with
             // IOException, leaving the target and the editor's text unchanged.
-            if (stream.Length != _savedBytes.Length) throw ExternalChange();
-            var currentBytes = new byte[_savedBytes.Length];
+            if (stream.Length != savedBytes.Length) throw ExternalChange();
+            var currentBytes = new byte[savedBytes.Length];
             stream.ReadExactly(currentBytes);
-            if (!currentBytes.AsSpan().SequenceEqual(_savedBytes)) throw ExternalChange();
+            if (!currentBytes.AsSpan().SequenceEqual(savedBytes)) throw ExternalChange();
             // No copy of the replaced file is kept. On success the temporary file has been moved,
             // so the delete below finds nothing to remove.
-            File.Replace(backupPath, _path, null);
-            // Becomes the baseline for the next save's comparison.
-            _savedBytes = updatedBytes;
-            HasSaved = true;
-            _editor.IsModified = false;
+            File.Replace(backupPath, path, null);
         }
         finally
         {
@@ -123,8 +133,7 @@ internal sealed class TextPreviewEditSession : IDisposable
             catch (UnauthorizedAccessException) { }
         }
 
-        // Raised only after a successful write; an early return or an exception skips it.
-        StateChanged?.Invoke(this, EventArgs.Empty);
+        return updatedBytes;
     }
 
     private static IOException ExternalChange()

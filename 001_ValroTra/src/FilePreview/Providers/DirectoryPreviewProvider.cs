@@ -121,7 +121,7 @@ internal sealed class DirectoryPreviewProvider : IFilePreviewProvider
         return new FilePreviewContent(
             listView,
             statusItems,
-            PreferredSize: new Size(840, 560));
+            preferredSize: new Size(840, 560));
     }
 
     private static void FitColumns(GridView gridView, double viewportWidth)

@@ -80,7 +80,7 @@ internal sealed class FallbackPreviewProvider : IFilePreviewProvider
         return Task.FromResult(new FilePreviewContent(
             panel,
             statusItems,
-            PreferredSize: new Size(720, 440)));
+            preferredSize: new Size(720, 440)));
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ internal sealed class TextPreviewProvider : IFilePreviewProvider
         // gets only the truncation status.
         status.AddRange(read.Truncated ? [new("状态", "大文件截断预览，仅预览")] : read.OriginalBytes is null ? [new("状态", "编码异常，仅预览")] : []);
         return new FilePreviewContent(editor, status, new Size(800, 544), search.Dispose,
-            editSession: editSession, loadFullTextAsync: token =>
+            editSession: editSession, copyTextLoader: token =>
             {
                 token.ThrowIfCancellationRequested();
                 // While editing, the editor's current text is returned instead of rereading the
@@ -120,7 +120,7 @@ internal sealed class TextPreviewProvider : IFilePreviewProvider
 
     private static InvalidOperationException CopyLimitExceeded() => new($"文件超过 {ProviderUtilities.FormatFileSize(MaximumCopyBytes)} 的全文复制上限。");
 
-    private static TextReadResult ReadText(string path, CancellationToken cancellationToken)
+    internal static TextReadResult ReadText(string path, CancellationToken cancellationToken)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         var originalSize = stream.Length;
@@ -179,5 +179,5 @@ internal sealed class TextPreviewProvider : IFilePreviewProvider
         return new(text, encoding, originalSize, truncated, editableOriginal, preamble);
     }
 
-    private sealed record TextReadResult(string Text, Encoding Encoding, long FileSize, bool Truncated, byte[]? OriginalBytes, byte[] Preamble);
+    internal sealed record TextReadResult(string Text, Encoding Encoding, long FileSize, bool Truncated, byte[]? OriginalBytes, byte[] Preamble);
 }

@@ -230,7 +230,7 @@ internal sealed class WebPreviewProvider : IFilePreviewProvider
             {
                 modeCancellation.ThrowIfCancellationRequested();
                 if (disposed) throw new ObjectDisposedException(nameof(FilePreviewContent));
-                if (mode == PreviewViewMode.Rendered)
+                if (mode == PreviewViewMode.Preview)
                 {
                     modeHost.Content = layout;
                     return;
