@@ -14,7 +14,7 @@ public class AddressAndPathTests
     [InlineData("192.168.1.1", "https://192.168.1.1/")]
     public void TypedAddress_IsNormalized(string typed, string expected)
     {
-        Assert.True(typed.TryNormalizeUrl(out var url));
+        Assert.True(typed.TryNormalizeUrl(out var url, allowPaths: true));
         Assert.Equal(expected, url);
     }
 
@@ -26,8 +26,8 @@ public class AddressAndPathTests
     [InlineData("example")]
     [InlineData("C:\\Windows")]
     [InlineData("src/app.cs")]
-    public void TextThatIsNoAddress_IsRefused(string typed)
-        => Assert.False(typed.TryNormalizeUrl(out _));
+    public void CopiedTextThatIsNoAddress_GivesNoLink(string copied)
+        => Assert.Equal(string.Empty, ValroTra.Clipboard.TextClipboardItem.TryGetUrl(copied));
 
     [Fact]
     public void PathsAndFragments_FollowTheirOptions()

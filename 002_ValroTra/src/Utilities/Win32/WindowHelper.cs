@@ -32,7 +32,7 @@ public static class WindowHelper
     /// <summary>A tool window stays out of the taskbar and the task switcher.</summary>
     public static void SetToolWindow(IntPtr hWnd, bool enable)
     {
-        SetExStyleFlag(hWnd, WS_EX_APPWINDOW, !enable);
+        if (enable) SetExStyleFlag(hWnd, WS_EX_APPWINDOW, false);
         SetExStyleFlag(hWnd, WS_EX_TOOLWINDOW, enable);
     }
 
