@@ -2,11 +2,12 @@
  * Draws one icon, given as Icon, centered and scaled to fit the control. A Font Awesome text
  * ("fa:Style_Name[:#color]" or a bare name, see FontAwesomeIcons) is drawn as the glyph's outline
  * from the shipped font, in the given color or else in Foreground; a glyph that the requested
- * style's font lacks falls back to the solid font. An ImageSource is drawn as it is. Any other
- * text that IconImageLoader can resolve (URL, image or SVG file, shell icon, pack resource) is
- * loaded asynchronously at PreferredIconPixels, or at the control's size in device pixels when
- * that is 0, and drawn once it arrives; a newer Icon cancels the older load. Without a size of its
- * own the control measures 16 by 16.
+ * style's font lacks falls back to the solid font. Any other text that IconImageLoader can
+ * resolve (URL, image or SVG file, shell icon, pack resource) is loaded asynchronously at
+ * PreferredIconPixels, or at the control's size in device pixels when that is 0, and drawn once it
+ * arrives; a newer Icon cancels the older load. Without a size of its own the control measures 16
+ * by 16. Icon takes any value and keeps its text: the property is a string, so a binding's
+ * StringFormat (such as "icon:{0}") applies to it.
  */
 using System.IO;
 using System.Windows;
@@ -30,7 +31,7 @@ public sealed class IconControl : FrameworkElement
 
     public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
         nameof(Icon),
-        typeof(object),
+        typeof(string),
         typeof(IconControl),
         new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender, OnIconChanged));
 
@@ -57,12 +58,12 @@ public sealed class IconControl : FrameworkElement
     private bool _loadQueued;
 
     /// <summary>
-    /// 图标：Font Awesome 文字、图片路径或网址、"icon:" 程序图标或 ImageSource。
+    /// 图标：Font Awesome 文字、图片路径或网址、"icon:" 程序图标；其他值取其文字。
     /// </summary>
     public object? Icon
     {
         get => GetValue(IconProperty);
-        set => SetValue(IconProperty, value);
+        set => SetValue(IconProperty, value as string ?? value?.ToString());
     }
 
     /// <summary>
@@ -130,9 +131,6 @@ public sealed class IconControl : FrameworkElement
 
         switch (Icon)
         {
-            case ImageSource source:
-                _image = source;
-                break;
             case string text when FontAwesomeIcons.TryParse(text, out var style, out var glyph, out var color):
                 _glyph = GetGlyph(style, glyph);
                 _glyphBrush = CreateBrush(color);

@@ -41,7 +41,7 @@ public class CommonItem
     public string? Description { get; init; }
 
     /// <summary>
-    /// 图标：IconControl 能显示的任意值，如 "fa:Solid_Search:#276FB1"、图片路径或 ImageSource。
+    /// 图标：IconControl 能显示的图标文字，如 "fa:Solid_Search:#276FB1"、图片路径或网址。
     /// </summary>
     public object? Icon { get; init; }
 
