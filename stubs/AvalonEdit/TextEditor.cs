@@ -169,8 +169,6 @@ public class TextEditor : Control
         }
     }
 
-    public void Copy() => TextArea.TextBox.Copy();
-
     public void Cut()
     {
         if (!IsReadOnly)

@@ -1,7 +1,7 @@
 // Stand-in for AvalonEdit's DocumentChangeEventArgs: one replacement made in a TextDocument. No WPF.
 namespace ICSharpCode.AvalonEdit.Document;
 
-public sealed class DocumentChangeEventArgs(int offset, string removedText, string insertedText) : EventArgs
+internal sealed class DocumentChangeEventArgs(int offset, string removedText, string insertedText) : EventArgs
 {
     public int Offset { get; } = offset;
 

@@ -22,22 +22,16 @@ public sealed class TextDocument : ITextSource
         UndoStack = new UndoStack(this);
     }
 
-    public TextDocument(string text)
-        : this()
-    {
-        _text.Append(text ?? string.Empty);
-    }
-
     /// <summary>
     /// Raised after each replacement, inside or outside an update.
     /// </summary>
-    public event EventHandler<DocumentChangeEventArgs>? Changed;
+    internal event EventHandler<DocumentChangeEventArgs>? Changed;
 
     /// <summary>
     /// Raised after a change outside an update, or once at the end of an update that changed
     /// the text.
     /// </summary>
-    public event EventHandler? TextChanged;
+    internal event EventHandler? TextChanged;
 
     public UndoStack UndoStack { get; }
 
@@ -58,8 +52,6 @@ public sealed class TextDocument : ITextSource
     /// </summary>
     public int LineCount => LineStarts.Length;
 
-    public bool IsInUpdate => _updateDepth > 0;
-
     private int[] LineStarts => _lineStarts ??= FindLineStarts();
 
     public string GetText(int offset, int length)
@@ -72,7 +64,7 @@ public sealed class TextDocument : ITextSource
     /// The 1-based line that holds the offset; an offset between "\r" and "\n" belongs to the
     /// line that the pair ends.
     /// </summary>
-    public int GetLineNumberByOffset(int offset)
+    internal int GetLineNumberByOffset(int offset)
     {
         CheckRange(offset, 0);
         var index = Array.BinarySearch(LineStarts, offset);
@@ -82,16 +74,12 @@ public sealed class TextDocument : ITextSource
     /// <summary>
     /// The offset where the 1-based line starts.
     /// </summary>
-    public int GetLineStartOffset(int lineNumber)
+    internal int GetLineStartOffset(int lineNumber)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(lineNumber, 1);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(lineNumber, LineCount);
         return LineStarts[lineNumber - 1];
     }
-
-    public void Insert(int offset, string text) => Replace(offset, 0, text);
-
-    public void Remove(int offset, int length) => Replace(offset, length, string.Empty);
 
     public void Replace(int offset, int length, string text)
     {

@@ -33,8 +33,6 @@ public sealed class HighlightingManager
 
     public static HighlightingManager Instance { get; } = new();
 
-    public IEnumerable<IHighlightingDefinition> HighlightingDefinitions => _byName.Values;
-
     public IHighlightingDefinition? GetDefinition(string name) => _byName.GetValueOrDefault(name);
 
     /// <summary>

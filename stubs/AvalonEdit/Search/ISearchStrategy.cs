@@ -28,8 +28,6 @@ public interface ISearchResult
 
     int Length { get; }
 
-    int EndOffset { get; }
-
     /// <summary>
     /// The text that replaces this match; regex strategies expand group references such as $1.
     /// </summary>

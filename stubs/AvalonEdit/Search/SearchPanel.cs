@@ -167,7 +167,7 @@ public class SearchPanel : Control
     /// <summary>
     /// Selects the first result after the selection, or the first in the text.
     /// </summary>
-    public void FindNext()
+    private void FindNext()
     {
         var textBox = _textArea?.TextBox;
         var results = FindAllResults();
@@ -183,7 +183,7 @@ public class SearchPanel : Control
     /// <summary>
     /// Selects the last result before the selection, or the last in the text.
     /// </summary>
-    public void FindPrevious()
+    private void FindPrevious()
     {
         var textBox = _textArea?.TextBox;
         var results = FindAllResults();
@@ -192,7 +192,7 @@ public class SearchPanel : Control
             return;
         }
 
-        SelectResult(results.LastOrDefault(r => r.EndOffset <= textBox.SelectionStart) ?? results[^1]);
+        SelectResult(results.LastOrDefault(r => r.Offset + r.Length <= textBox.SelectionStart) ?? results[^1]);
     }
 
     private static void OnSearchOptionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) => ((SearchPanel)d).UpdateSearch();

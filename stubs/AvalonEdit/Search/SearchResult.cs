@@ -16,7 +16,5 @@ public sealed class SearchResult : ISearchResult
 
     public int Length => Data.Length;
 
-    public int EndOffset => Offset + Length;
-
     public string ReplaceWith(string replacement) => Data.Result(replacement);
 }

@@ -10,12 +10,13 @@ namespace HandyControl.Controls;
 /// <summary>
 /// Edits a double in its template's PART_TextBox. Typed text is taken on Enter or when the box
 /// loses focus; text that is no number is replaced by the current value. The template's buttons
-/// send ControlCommands.Prev and Next, which step Value by Increment.
+/// send ControlCommands.Prev and Next, which step Value down or up by one.
 /// </summary>
 [TemplatePart(Name = TextBoxPartName, Type = typeof(System.Windows.Controls.TextBox))]
 public class NumericUpDown : Control
 {
     private const string TextBoxPartName = "PART_TextBox";
+    private const double Increment = 1;
 
     public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
         nameof(Value), typeof(double), typeof(NumericUpDown),
@@ -26,9 +27,6 @@ public class NumericUpDown : Control
 
     public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register(
         nameof(Maximum), typeof(double), typeof(NumericUpDown), new PropertyMetadata(double.MaxValue, OnRangeChanged));
-
-    public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(
-        nameof(Increment), typeof(double), typeof(NumericUpDown), new PropertyMetadata(1d));
 
     private System.Windows.Controls.TextBox? _textBox;
 
@@ -59,12 +57,6 @@ public class NumericUpDown : Control
     {
         get => (double)GetValue(MaximumProperty);
         set => SetValue(MaximumProperty, value);
-    }
-
-    public double Increment
-    {
-        get => (double)GetValue(IncrementProperty);
-        set => SetValue(IncrementProperty, value);
     }
 
     public override void OnApplyTemplate()

@@ -14,7 +14,7 @@ public class TextWindowSearchTests
     [Fact]
     public void ReplaceAll_ReplacesEveryMatchIgnoringCase_AsOneUndoStep()
     {
-        var document = new TextDocument("Cat, cat and CAT.\nconcat");
+        var document = new TextDocument { Text = "Cat, cat and CAT.\nconcat" };
 
         var count = TextWindowTextReplacer.ReplaceAll(document, "cat", "dog", matchCase: false, wholeWords: false, useRegex: false);
 
@@ -27,7 +27,7 @@ public class TextWindowSearchTests
     [Fact]
     public void ReplaceExact_ReplacesOnlyAMatchStandingExactlyAtTheSelection()
     {
-        var document = new TextDocument("one two one");
+        var document = new TextDocument { Text = "one two one" };
 
         // A selection that is no longer a match (stale offset, or a part of a match) is left alone.
         Assert.False(TextWindowTextReplacer.ReplaceExact(document, 1, 3, "one", "1", false, false, false, out var staleLength));
@@ -43,7 +43,7 @@ public class TextWindowSearchTests
     [Fact]
     public void Regex_ExpandsGroupReferencesAndAnchorsAtEachLine_WhilePlainTextStaysLiteral()
     {
-        var document = new TextDocument("a=1\nb=2\nc.3");
+        var document = new TextDocument { Text = "a=1\nb=2\nc.3" };
 
         Assert.Equal(2, TextWindowTextReplacer.ReplaceAll(document, @"^(\w)=(\d)$", "$2=$1", false, false, useRegex: true));
         Assert.Equal("1=a\n2=b\nc.3", document.Text);
@@ -57,7 +57,7 @@ public class TextWindowSearchTests
     [Fact]
     public void WholeWordsAndMatchCase_NarrowTheMatches()
     {
-        var document = new TextDocument("Word word words sword word_2 word.");
+        var document = new TextDocument { Text = "Word word words sword word_2 word." };
 
         var wholeWords = TextWindowTextReplacer.FindAll(document, "word", matchCase: false, wholeWords: true, useRegex: false);
         var caseAndWords = TextWindowTextReplacer.FindAll(document, "word", matchCase: true, wholeWords: true, useRegex: false);
@@ -71,7 +71,7 @@ public class TextWindowSearchTests
     [Fact]
     public void InvalidRegex_ThrowsSearchPatternException_AndLeavesTheText()
     {
-        var document = new TextDocument("a(b");
+        var document = new TextDocument { Text = "a(b" };
 
         var exception = Assert.Throws<SearchPatternException>(
             () => TextWindowTextReplacer.ReplaceAll(document, "a(", "x", false, false, useRegex: true));
@@ -84,11 +84,11 @@ public class TextWindowSearchTests
     [Fact]
     public void Search_StopsWithATimeout_WhenOneMatchOrTheWholeSearchRunsOverItsBudget()
     {
-        var runaway = new TextDocument(new string('a', 40) + "!");
+        var runaway = new TextDocument { Text = new string('a', 40) + "!" };
         Assert.Throws<RegexMatchTimeoutException>(
             () => TextWindowTextReplacer.FindAll(runaway, "^(a|aa)+$", false, false, useRegex: true));
 
-        var document = new TextDocument("x x x");
+        var document = new TextDocument { Text = "x x x" };
         var inner = SearchStrategyFactory.Create("x", ignoreCase: true, matchWholeWords: false, SearchMode.Normal);
         var overBudget = new TextWindowSearchStrategy(inner, "x", TimeSpan.FromTicks(-1));
         Assert.Throws<RegexMatchTimeoutException>(() => overBudget.FindAll(document, 0, document.TextLength));
