@@ -4,27 +4,17 @@ using WindowsInput.Native;
 namespace WindowsInput;
 
 /// <summary>
-/// Key presses, modified key strokes and Unicode text entry, each sent as one SendInput batch.
+/// Key releases, modified key strokes and Unicode text entry through SendInput.
 /// </summary>
 public sealed class KeyboardSimulator
 {
-    public KeyboardSimulator KeyDown(VirtualKeyCode key)
-    {
-        NativeInput.Send([NativeInput.Key(key, keyUp: false)]);
-        return this;
-    }
-
     public KeyboardSimulator KeyUp(VirtualKeyCode key)
     {
         NativeInput.Send([NativeInput.Key(key, keyUp: true)]);
         return this;
     }
 
-    public KeyboardSimulator KeyPress(VirtualKeyCode key)
-    {
-        NativeInput.Send([NativeInput.Key(key, keyUp: false), NativeInput.Key(key, keyUp: true)]);
-        return this;
-    }
+    private static void KeyPress(VirtualKeyCode key) => NativeInput.Send([NativeInput.Key(key, keyUp: false), NativeInput.Key(key, keyUp: true)]);
 
     /// <summary>
     /// Holds the modifier, presses the key, and releases the modifier. The delay in milliseconds
@@ -84,13 +74,11 @@ public sealed class KeyboardSimulator
         return this;
     }
 
-    public KeyboardSimulator Sleep(int millisecondsTimeout)
+    private static void Sleep(int millisecondsTimeout)
     {
         if (millisecondsTimeout > 0)
         {
             Thread.Sleep(millisecondsTimeout);
         }
-
-        return this;
     }
 }

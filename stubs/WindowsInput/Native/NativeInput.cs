@@ -79,9 +79,7 @@ internal static class NativeInput
     }
 
     private static bool IsExtendedKey(VirtualKeyCode key) => key is VirtualKeyCode.RCONTROL or VirtualKeyCode.RMENU
-        or VirtualKeyCode.LWIN or VirtualKeyCode.RWIN or VirtualKeyCode.INSERT or VirtualKeyCode.DELETE
-        or VirtualKeyCode.HOME or VirtualKeyCode.END or VirtualKeyCode.LEFT or VirtualKeyCode.UP
-        or VirtualKeyCode.RIGHT or VirtualKeyCode.DOWN;
+        or VirtualKeyCode.LWIN or VirtualKeyCode.RWIN;
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, [In] INPUT[] inputs, int size);
