@@ -86,7 +86,7 @@ public sealed class TextDocument : ITextSource
         CheckRange(offset, length);
         text ??= string.Empty;
         var removed = _text.ToString(offset, length);
-        if (removed.Length == 0 && text.Length == 0)
+        if (removed == text)
         {
             return;
         }
