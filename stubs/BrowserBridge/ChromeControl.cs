@@ -41,7 +41,7 @@ public static class ChromeControl
     /// </summary>
     public static string? ProfileDirectory { get; set; }
 
-    private static readonly (string Name, string UserData)[] KnownBrowsers =
+    internal static readonly (string Name, string UserData)[] KnownBrowsers =
     [
         ("chrome", Path.Combine("Google", "Chrome", "User Data")),
         ("msedge", Path.Combine("Microsoft", "Edge", "User Data")),
@@ -228,7 +228,7 @@ public static class BrowserPageCapture
     public static (string Browser, int ProcessId) ResolveTargetBrowser(string? browser, int mainProcessId, nint preferredWindow)
     {
         var name = string.IsNullOrWhiteSpace(browser)
-            ? Array.Find(KnownNames, static known => ChromeControl.FindProfile(known) is not null) ?? "chrome"
+            ? ChromeControl.KnownBrowsers.Select(static known => known.Name).FirstOrDefault(static known => ChromeControl.FindProfile(known) is not null) ?? "chrome"
             : browser.Trim();
         if (mainProcessId != 0)
         {
@@ -244,6 +244,4 @@ public static class BrowserPageCapture
 
         return (name, processId);
     }
-
-    private static readonly string[] KnownNames = ["chrome", "msedge", "brave", "vivaldi", "chromium"];
 }
