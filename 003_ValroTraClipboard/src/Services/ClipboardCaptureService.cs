@@ -172,7 +172,8 @@ internal sealed class ClipboardCaptureService
     /// </summary>
     private async Task<ImageClipboardItem> SaveImageAsync(BitmapSource bitmap, CancellationToken cancellationToken)
     {
-        var frozen = new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0);
+        // The pixels are copied into a frozen bitmap, which the worker thread can read.
+        var frozen = new WriteableBitmap(new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0));
         frozen.Freeze();
         var path = _createImagePath();
         var hash = await Task.Run(() =>
