@@ -1,6 +1,7 @@
 /*
  * Fields a clipboard query can test and the comparisons it can apply, from substring and regex
- * matching to equality and ordering.
+ * matching to equality and ordering, with the parsed query, its clauses and the group context
+ * that group clauses read.
  */
 using System.Text.RegularExpressions;
 
