@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using ValroTra.Clipboard.Services;
 using ValroTra.Clipboard.ViewModels;
 using ValroTra.Clipboard.Views;
 using ValroTra.Utilities;
