@@ -29,7 +29,7 @@ public sealed class OverlayAdorner : Adorner
         Panel = panel;
         _context = new OverlayActionContext(target, panel, this);
         AddVisualChild(panel);
-        Opacity = panel.Style.HiddenOpacity;
+        Opacity = panel.OverlayStyle.HiddenOpacity;
         IsHitTestVisible = false;
         target.MouseEnter += OnPointerChanged;
         target.MouseLeave += OnPointerChanged;
@@ -88,7 +88,7 @@ public sealed class OverlayAdorner : Adorner
     {
         var show = (_target.IsMouseOver || IsMouseOver) && Panel.RefreshVisibility(_context);
         IsHitTestVisible = show;
-        var style = Panel.Style;
+        var style = Panel.OverlayStyle;
         BeginAnimation(OpacityProperty, new DoubleAnimation(show ? style.VisibleOpacity : style.HiddenOpacity, style.FadeDuration));
     }
 }

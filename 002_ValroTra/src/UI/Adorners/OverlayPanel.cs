@@ -20,22 +20,22 @@ public sealed class OverlayPanel : Border
     public OverlayPanel(OverlayLayout? layout = null, OverlayStyle? style = null)
     {
         Layout = layout ?? new OverlayLayout();
-        Style = style ?? new OverlayStyle();
+        OverlayStyle = style ?? new OverlayStyle();
         _items = new StackPanel
         {
             Orientation = Layout.Orientation == OverlayOrientation.Vertical ? Orientation.Vertical : Orientation.Horizontal,
         };
-        Padding = Style.Padding;
-        Background = Style.Background;
-        BorderBrush = Style.BorderBrush;
-        BorderThickness = Style.BorderThickness;
-        CornerRadius = Style.CornerRadius;
+        Padding = OverlayStyle.Padding;
+        Background = OverlayStyle.Background;
+        BorderBrush = OverlayStyle.BorderBrush;
+        BorderThickness = OverlayStyle.BorderThickness;
+        CornerRadius = OverlayStyle.CornerRadius;
         Child = _items;
     }
 
     public OverlayLayout Layout { get; }
 
-    public new OverlayStyle Style { get; }
+    public OverlayStyle OverlayStyle { get; }
 
     /// <summary>
     /// Adds an element; visibleWhen, when given, decides per target whether it shows.
@@ -46,8 +46,8 @@ public sealed class OverlayPanel : Border
         if (_items.Children.Count > 0 && element is FrameworkElement framework)
         {
             framework.Margin = Layout.Orientation == OverlayOrientation.Vertical
-                ? new Thickness(0, Style.ItemSpacing, 0, 0)
-                : new Thickness(Style.ItemSpacing, 0, 0, 0);
+                ? new Thickness(0, OverlayStyle.ItemSpacing, 0, 0)
+                : new Thickness(OverlayStyle.ItemSpacing, 0, 0, 0);
         }
 
         _items.Children.Add(element);
