@@ -1,5 +1,5 @@
 // Stand-in for AvalonEdit's RegexSearchStrategy: every search mode runs as a .NET Regex over the
-// document's text; whole-words mode keeps only matches that start and end at a word border. No WPF.
+// document's text; whole-words mode keeps only matches that cut no word at either end. No WPF.
 using System.Text.RegularExpressions;
 using ICSharpCode.AvalonEdit.Document;
 
@@ -61,8 +61,8 @@ internal sealed class RegexSearchStrategy : ISearchStrategy
     public override int GetHashCode() => HashCode.Combine(_regex.ToString(), _regex.Options, _matchWholeWords);
 
     /// <summary>
-    /// A border lies at either end of the text and wherever a word character (letter, digit or
-    /// underscore) meets a character that is not one.
+    /// The match cuts no word there: the characters on the two sides of the offset are not both
+    /// word characters (letters, digits or underscores). Either end of the text is a border.
     /// </summary>
     private static bool IsWordBorder(string text, int offset)
     {
@@ -71,7 +71,7 @@ internal sealed class RegexSearchStrategy : ISearchStrategy
             return true;
         }
 
-        return IsWordCharacter(text[offset - 1]) != IsWordCharacter(text[offset]);
+        return !(IsWordCharacter(text[offset - 1]) && IsWordCharacter(text[offset]));
     }
 
     private static bool IsWordCharacter(char c) => char.IsLetterOrDigit(c) || c == '_';
