@@ -197,8 +197,13 @@ public class SearchPanel : Control
 
     private static void OnSearchOptionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) => ((SearchPanel)d).UpdateSearch();
 
+    /// <summary>
+    /// Listeners hear of every change, also to a malformed pattern; an error from building the
+    /// search, here or in a listener, shows as the panel's message.
+    /// </summary>
     private void UpdateSearch()
     {
+        SearchPatternException? error = null;
         strategy = null;
         try
         {
@@ -206,16 +211,27 @@ public class SearchPanel : Control
             {
                 strategy = SearchStrategyFactory.Create(SearchPattern, !MatchCase, WholeWords, UseRegex ? SearchMode.RegexSearch : SearchMode.Normal);
             }
+        }
+        catch (SearchPatternException exception)
+        {
+            error = exception;
+        }
 
+        try
+        {
             SearchOptionsChanged?.Invoke(this, new SearchOptionsChangedEventArgs(SearchPattern, MatchCase, UseRegex, WholeWords));
         }
         catch (SearchPatternException exception)
         {
-            ShowMessage(Localization.ErrorText + exception.Message);
-            return;
+            error ??= exception;
         }
 
-        if (!IsClosed)
+        if (error != null)
+        {
+            strategy = null;
+            ShowMessage(Localization.ErrorText + error.Message);
+        }
+        else if (!IsClosed)
         {
             DoSearch(changeSelection: true);
         }
