@@ -5,7 +5,9 @@
  * empty query lists the most recently used documents instead.
  */
 using System.IO;
+using System.Runtime.InteropServices;
 using ValroTra.UI.Windows;
+using ValroTra.Utilities;
 
 namespace ValroTra.Applications.Search;
 
@@ -125,7 +127,9 @@ public sealed class FileSystemSearchProvider : ISearchProvider
         return new SearchProviderResultSet(results, isLimited: false);
     }
 
-    /// <summary>系统“最近使用”文件夹中的快捷方式，按修改时间从新到旧。</summary>
+    /// <summary>
+    /// 系统“最近使用”文件夹中仍然存在的目标，按快捷方式的修改时间从新到旧；打开时经由快捷方式启动。
+    /// </summary>
     private SearchProviderResultSet ListRecent(CancellationToken cancellationToken)
     {
         string recent = Environment.GetFolderPath(Environment.SpecialFolder.Recent);
@@ -134,22 +138,40 @@ public sealed class FileSystemSearchProvider : ISearchProvider
             return new SearchProviderResultSet([], isLimited: false);
         }
 
-        var shortcuts = new DirectoryInfo(recent)
-            .EnumerateFiles("*.lnk", ListOptions)
-            .OrderByDescending(static file => file.LastWriteTimeUtc)
-            .ToArray();
-        cancellationToken.ThrowIfCancellationRequested();
-        var results = shortcuts
-            .Take(_maxRecentResults)
-            .Select(static file => CreateItem(file.FullName, Path.GetFileNameWithoutExtension(file.Name), isFolder: false, recent: true))
-            .ToArray();
-        return new SearchProviderResultSet(results, shortcuts.Length > results.Length);
+        var results = new List<SearchResultItem>();
+        foreach (var shortcut in new DirectoryInfo(recent).EnumerateFiles("*.lnk", ListOptions).OrderByDescending(static file => file.LastWriteTimeUtc))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (results.Count == _maxRecentResults)
+            {
+                return new SearchProviderResultSet(results, isLimited: true);
+            }
+
+            string target;
+            try
+            {
+                using var link = new ShellLink(shortcut.FullName);
+                target = link.TargetPath;
+            }
+            catch (Exception exception) when (exception is COMException or IOException or UnauthorizedAccessException)
+            {
+                continue;
+            }
+
+            var isFolder = Directory.Exists(target);
+            if (isFolder || File.Exists(target))
+            {
+                results.Add(CreateItem(target, Path.GetFileName(target.TrimEnd(Path.DirectorySeparatorChar)), isFolder, launchPath: shortcut.FullName));
+            }
+        }
+
+        return new SearchProviderResultSet(results, isLimited: false);
     }
 
-    private static SearchResultItem CreateItem(string path, string name, bool isFolder, bool recent = false)
-        => new(name, new ApplicationSearchTarget(isFolder ? ApplicationSearchResultKind.Folder : ApplicationSearchResultKind.File, path))
+    private static SearchResultItem CreateItem(string path, string name, bool isFolder, string? launchPath = null)
+        => new(name, new ApplicationSearchTarget(isFolder ? ApplicationSearchResultKind.Folder : ApplicationSearchResultKind.File, path) { LaunchPath = launchPath })
         {
-            Description = recent ? "最近使用 · " + path : path,
+            Description = launchPath is null ? path : "最近使用 · " + path,
             DataType = isFolder ? "文件夹" : "文件",
             Hint = "打开",
             Icon = isFolder ? "fa:Regular_FolderOpen:#B58B48" : "fa:Regular_FileAlt:#5D7694",
