@@ -16,6 +16,30 @@ public sealed class ClipboardStorageTests : IDisposable
     }
 
     [Fact]
+    public async Task Store_RoundTripsThroughWriter()
+    {
+        using var store = new ClipboardFileStateStore(_root);
+        await using var writer = new ClipboardStateWriter(store);
+        ClipboardItem[] items = [new TextClipboardItem { Text = "saved", CapturedAtUtc = DateTime.UtcNow }];
+        CommonGroup[] groups = [new CommonGroup { Id = "default", Title = "默认", Items = [new TextClipboardItem { Text = "snippet" }] }];
+        var settings = new ClipboardSettings { MaxItems = 200 };
+
+        var commit = writer.Submit(ClipboardStateWriter.CreateBatch(
+            ClipboardStateSections.Config | ClipboardStateSections.Clipboard | ClipboardStateSections.Common,
+            settings, items, groups));
+        items[0] = new TextClipboardItem { Text = "changed after the snapshot" };
+        await commit.Completion;
+
+        Assert.Equal(1, commit.Version);
+        Assert.True(writer.IsIdle);
+        Assert.Equal("saved", ((TextClipboardItem)ClipboardHistoryJson.ReadItems(store.ReadState("clipboard")).Single()).Text);
+        Assert.Equal(200, ClipboardSettings.Read(store.ReadState("config", "{}"), out _).MaxItems);
+        Assert.Equal("默认", ClipboardHistoryJson.ReadCommonGroupsCollection(store.ReadState("common")).Single().Title);
+        Assert.Equal(new[] { "clipboard.json", "common.json", "config.json" },
+            Directory.GetFiles(_root).Select(file => Path.GetFileName(file)).Order());
+    }
+
+    [Fact]
     public void Store_ReadsDefaultsAndRejectsInvalidUtf8()
     {
         using var store = new ClipboardFileStateStore(_root);
@@ -45,6 +69,24 @@ public sealed class ClipboardStorageTests : IDisposable
         Assert.Equal("[{\"ImagePath\":\"x.png\"}]", Assert.Single(store.ReadRecoveryStateJson()));
         store.CleanupRecoveryFiles();
         Assert.Empty(store.ReadRecoveryStateJson());
+    }
+
+    [Fact]
+    public async Task Writer_KeepsFailedSectionsPendingUntilRetry()
+    {
+        var store = new FlakyStore { Fail = true };
+        await using var writer = new ClipboardStateWriter(store);
+        var batch = ClipboardStateWriter.CreateBatch(ClipboardStateSections.Clipboard, new ClipboardSettings(), [], []);
+
+        var failed = writer.Submit(batch);
+        await Assert.ThrowsAsync<IOException>(() => failed.Completion);
+        Assert.False(writer.IsIdle);
+
+        store.Fail = false;
+        await writer.RetryAsync(CancellationToken.None);
+        Assert.True(writer.IsIdle);
+        Assert.Equal("[]", store.Texts["clipboard"]);
+        Assert.Equal(1, writer.SubmittedVersion);
     }
 
     [Fact]
@@ -112,5 +154,20 @@ public sealed class ClipboardStorageTests : IDisposable
         var path = store.CreateImagePath();
         File.WriteAllBytes(path, [1, 2, 3]);
         return path;
+    }
+
+    private sealed class FlakyStore : IClipboardStateStore
+    {
+        public volatile bool Fail;
+        public Dictionary<string, string> Texts { get; } = [];
+        public string ImageDirectory => Path.GetTempPath();
+        public string CreateImagePath() => throw new NotSupportedException();
+        public string ReadState(string key, string defaultValue = "") => Texts.GetValueOrDefault(key, defaultValue);
+
+        public void WriteState(string key, string value)
+        {
+            if (Fail) throw new IOException("disk full");
+            Texts[key] = value;
+        }
     }
 }
