@@ -3,11 +3,139 @@
  * the prompt, input limit, detail level, upload size and encoding. Callers set values through
  * object initializers and should call Validate before use, because nothing checks the values when
  * the object is built.
+ *
+ * AiPromptWindow shows the image beside an editable prompt, sends both through AiPromptClient as
+ * soon as it is loaded and shows the text that comes back, which the user can copy. The image is
+ * scaled down to MaxUploadDimension and encoded as the options' upload format first. A new request
+ * cancels the one before it, and closing the window cancels the last.
  */
 using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using ValroTra.Utilities;
 
 namespace ValroTra.UI.Windows
 {
+    /// <summary>
+    /// 调用在线模型识别图片文字的窗口。
+    /// </summary>
+    public sealed partial class AiPromptWindow : Window
+    {
+        /// <summary>
+        /// One client for all windows; a vision model can take well over the default 100 seconds
+        /// for a large image.
+        /// </summary>
+        private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(3) };
+
+        private readonly AiPromptWindowOptions _options;
+        private readonly BitmapSource _image;
+        private CancellationTokenSource? _request;
+
+        /// <summary>
+        /// 使用识别选项和要识别的图片初始化窗口。
+        /// </summary>
+        /// <exception cref="ArgumentException">选项中的值无效。</exception>
+        public AiPromptWindow(AiPromptWindowOptions options, BitmapSource image)
+        {
+            ArgumentNullException.ThrowIfNull(options);
+            ArgumentNullException.ThrowIfNull(image);
+            options.Validate();
+            _options = options;
+            _image = image;
+            InitializeComponent();
+            PreviewImage.Source = image;
+            // Zero means no limit, as it does for a TextBox.
+            PromptTextBox.MaxLength = options.MaxInputCharacters;
+            PromptTextBox.Text = options.OcrPrompt;
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e) => _ = RecognizeAsync();
+
+        private void Window_Closed(object? sender, EventArgs e)
+        {
+            _request?.Cancel();
+            _request = null;
+        }
+
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Control) != 0 && RecognizeButton.IsEnabled)
+            {
+                _ = RecognizeAsync();
+                e.Handled = true;
+            }
+        }
+
+        private void RecognizeButton_Click(object sender, RoutedEventArgs e) => _ = RecognizeAsync();
+
+        private void CopyButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (ClipboardHelper.SetText(ResultTextBox.Text))
+                AppHelper.ShowSuccess("识别结果已复制。");
+            else
+                AppHelper.ShowWarning("识别结果复制失败。");
+        }
+
+        private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
+
+        private async Task RecognizeAsync()
+        {
+            _request?.Cancel();
+            var request = _request = new CancellationTokenSource();
+            RecognizeButton.IsEnabled = false;
+            CopyButton.IsEnabled = false;
+            ResultTextBox.Text = string.Empty;
+            StatusText.Text = "正在识别…";
+            try
+            {
+                var (image, mediaType) = EncodeUploadImage();
+                var text = await AiPromptClient.SendAsync(Http, _options, PromptTextBox.Text, image, mediaType, request.Token);
+                ResultTextBox.Text = text;
+                StatusText.Text = text.Length == 0 ? "图片中没有识别到文字。" : $"识别完成，共 {text.Length} 个字符。";
+            }
+            catch (OperationCanceledException) when (request.IsCancellationRequested)
+            {
+                // Closed, or replaced by a newer request that now owns the controls.
+                return;
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                StatusText.Text = "识别失败：" + ex.Message;
+                StatusText.ToolTip = ex.Message;
+            }
+
+            RecognizeButton.IsEnabled = true;
+            CopyButton.IsEnabled = ResultTextBox.Text.Length > 0;
+        }
+
+        /// <summary>
+        /// The longest side is scaled down to MaxUploadDimension (0 keeps the size), then the
+        /// bitmap is encoded as PNG or as JPEG with the options' quality.
+        /// </summary>
+        private (byte[] Image, string MediaType) EncodeUploadImage()
+        {
+            BitmapSource source = _image;
+            var longest = Math.Max(source.PixelWidth, source.PixelHeight);
+            if (_options.MaxUploadDimension > 0 && longest > _options.MaxUploadDimension)
+            {
+                var scale = (double)_options.MaxUploadDimension / longest;
+                source = new TransformedBitmap(source, new ScaleTransform(scale, scale));
+            }
+
+            var isPng = _options.UploadImageExtension.Trim().Equals(".png", StringComparison.OrdinalIgnoreCase);
+            BitmapEncoder encoder = isPng ? new PngBitmapEncoder() : new JpegBitmapEncoder { QualityLevel = _options.UploadJpegQuality };
+            encoder.Frames.Add(BitmapFrame.Create(source));
+            using var stream = new MemoryStream();
+            encoder.Save(stream);
+            return (stream.ToArray(), isPng ? "image/png" : "image/jpeg");
+        }
+    }
+
     public sealed class AiPromptWindowOptions
     {
         /// <summary>
