@@ -362,8 +362,8 @@ public sealed partial class TextWindow : HandyControl.Controls.Window
     {
         var hasCtrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         // Escape first closes an open search panel and only closes the window when the panel is
-        // already closed.
-        if (e.Key == Key.Escape)
+        // already closed. An open menu takes its own Escape.
+        if (e.Key == Key.Escape && e.OriginalSource is not MenuItem)
         {
             if (!_searchPanel.IsClosed)
                 _searchPanel.Close();
