@@ -13,7 +13,6 @@ using System.Text;
 using System.Windows;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using ValroTra.FilePreview.Abstractions;
 using ValroTra.FilePreview.Models;
 using ValroTra.UI.Windows;
