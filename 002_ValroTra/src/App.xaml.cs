@@ -11,5 +11,16 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        StartLauncher();
+    }
+
+    /// <summary>
+    /// 创建并显示启动器；浏览器书签与历史读取完成时刷新它的结果。
+    /// </summary>
+    private void StartLauncher()
+    {
+        ValroTra.Applications.Search.BrowserCatalogCache.Shared.Changed += (_, _) =>
+            Dispatcher.InvokeAsync(() => ValroTra.Applications.Search.SearchHost.Current?.TryRefreshResults());
+        ValroTra.Applications.Search.SearchHost.Show();
     }
 }
