@@ -30,6 +30,24 @@ public class RunnerTests
     }
 
     [Fact]
+    public async Task SourcePreset_KeepsOnlyThatSourceAndSummariesCountPerSource()
+    {
+        var options = new ApplicationSearchOptions
+        {
+            Providers = [Fixed("url-catalog", 85, "alpha site"), Fixed("web", 30, "alpha web"), Fixed("files", 70, "alpha file")],
+            ProviderFilter = DefaultSearchNavigation.IncludesProvider,
+        };
+
+        var all = await RunAsync(options, "alpha");
+        var urls = await RunAsync(options, "alpha", SearchSourceOrder.Find("url")!.Title);
+
+        Assert.Equal(3, all.Categories.Single(category => category.Key == ApplicationSearchRunner.AllCategoryKey).Count);
+        Assert.Equal(2, all.Categories.Single(category => category.Key == SearchSourceOrder.Url).Count);
+        Assert.Equal(["alpha site", "alpha web"], Titles(urls));
+        Assert.DoesNotContain(urls.Categories, category => category.Key == SearchSourceOrder.Files);
+    }
+
+    [Fact]
     public async Task FailingAndSlowProviders_AreReportedWhileTheOthersShow()
     {
         var failures = new List<SearchProviderFailure>();
