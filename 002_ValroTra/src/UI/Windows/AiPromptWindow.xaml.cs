@@ -94,7 +94,9 @@ namespace ValroTra.UI.Windows
             try
             {
                 var (image, mediaType) = EncodeUploadImage();
-                var text = await AiPromptClient.SendAsync(Http, _options, PromptTextBox.Text, image, mediaType, request.Token);
+                // A cleared prompt falls back to the options' prompt, which Validate keeps non-blank.
+                var prompt = string.IsNullOrWhiteSpace(PromptTextBox.Text) ? _options.OcrPrompt : PromptTextBox.Text;
+                var text = await AiPromptClient.SendAsync(Http, _options, prompt, image, mediaType, request.Token);
                 ResultTextBox.Text = text;
                 StatusText.Text = text.Length == 0 ? "图片中没有识别到文字。" : $"识别完成，共 {text.Length} 个字符。";
             }
@@ -102,6 +104,11 @@ namespace ValroTra.UI.Windows
             {
                 // Closed, or replaced by a newer request that now owns the controls.
                 return;
+            }
+            catch (OperationCanceledException)
+            {
+                // Only the client's own timeout cancels without the token.
+                StatusText.Text = "识别超时，请稍后重试。";
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
