@@ -966,6 +966,24 @@ public partial class ClipboardWindow : Window
                 vm.Editor.Text = EditTextEditor.Text ?? string.Empty;
             }
         }
+        /// <summary>
+        /// The HTML and JSON editors write back the same way as the text editor.
+        /// </summary>
+        private void EditHtmlTextEditor_TextChanged(object? sender, EventArgs e)
+        {
+            if (!_isSyncingEditEditors && DataContext is ClipboardWindowViewModel vm)
+            {
+                vm.Editor.HtmlText = EditHtmlTextEditor.Text ?? string.Empty;
+            }
+        }
+
+        private void EditCustomPayloadJsonEditor_TextChanged(object? sender, EventArgs e)
+        {
+            if (!_isSyncingEditEditors && DataContext is ClipboardWindowViewModel vm)
+            {
+                vm.Editor.CustomPayloadJson = EditCustomPayloadJsonEditor.Text ?? string.Empty;
+            }
+        }
         internal void ToggleQuickWindowByWinV()
         {
             _quickInteraction.ToggleQuick();
