@@ -12,6 +12,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
         StartLauncher();
+        StartClipboard();
     }
 
     /// <summary>
@@ -22,5 +23,26 @@ public partial class App : Application
         ValroTra.Applications.Search.BrowserCatalogCache.Shared.Changed += (_, _) =>
             Dispatcher.InvokeAsync(() => ValroTra.Applications.Search.SearchHost.Current?.TryRefreshResults());
         ValroTra.Applications.Search.SearchHost.Show();
+    }
+
+    /// <summary>
+    /// 启动剪贴板：新记录经 AppHelper 通知，点击通知打开剪贴板窗口；随后静默开始监听。
+    /// 文件预览由预览窗口自行通过 ConfigureFilePreviewAction 注册；剪贴板窗口的退出请求会先保存并停止剪贴板，再结束程序。
+    /// </summary>
+    private static void StartClipboard()
+    {
+        Clipboard.ClipboardWindowHost.Configure(new Clipboard.ClipboardWindowHostOptions
+        {
+            CaptureNotificationAction = (item, _) => Utilities.AppHelper.ShowInformation(
+                item switch
+                {
+                    Clipboard.TextClipboardItem text => "已记录文本：" + (text.DisplayTitle.Length > 60 ? text.DisplayTitle[..60] + "…" : text.DisplayTitle),
+                    Clipboard.ImageClipboardItem image => $"已记录图片：{image.PixelWidth} × {image.PixelHeight}",
+                    Clipboard.FileClipboardItem files => $"已记录 {files.FilePaths.Length} 个文件",
+                    _ => "已记录剪贴板内容"
+                },
+                () => Clipboard.ClipboardWindowHost.Show()),
+        });
+        Clipboard.ClipboardWindowHost.StartSilent();
     }
 }

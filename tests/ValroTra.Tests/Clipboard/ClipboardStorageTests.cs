@@ -16,7 +16,7 @@ public sealed class ClipboardStorageTests : IDisposable
     }
 
     [Fact]
-    public async Task Store_RoundTripsThroughWriter()
+    public async Task Store_RoundTripsThroughWriterAndLibraryFiles()
     {
         using var store = new ClipboardFileStateStore(_root);
         await using var writer = new ClipboardStateWriter(store);
@@ -34,7 +34,9 @@ public sealed class ClipboardStorageTests : IDisposable
         Assert.True(writer.IsIdle);
         Assert.Equal("saved", ((TextClipboardItem)ClipboardHistoryJson.ReadItems(store.ReadState("clipboard")).Single()).Text);
         Assert.Equal(200, ClipboardSettings.Read(store.ReadState("config", "{}"), out _).MaxItems);
-        Assert.Equal("默认", ClipboardHistoryJson.ReadCommonGroupsCollection(store.ReadState("common")).Single().Title);
+        Assert.Equal("saved", ClipboardLibrary.ReadPersisted(_root, common: false).Single().TextContent);
+        var snippet = ClipboardLibrary.ReadPersisted(_root, common: true).Single();
+        Assert.Equal(("snippet", "默认"), (snippet.TextContent, snippet.GroupTitle));
         Assert.Equal(new[] { "clipboard.json", "common.json", "config.json" },
             Directory.GetFiles(_root).Select(file => Path.GetFileName(file)).Order());
     }
