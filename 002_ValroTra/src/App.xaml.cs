@@ -1,4 +1,6 @@
 using System.Windows;
+using ValroTra.Clipboard;
+using ValroTra.FilePreview.Views;
 
 namespace ValroTra;
 
@@ -11,5 +13,14 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        RegisterFilePreview();
+    }
+
+    /// <summary>
+    /// 把文件预览窗口注册为剪贴板的文件预览动作。
+    /// </summary>
+    private void RegisterFilePreview()
+    {
+        ClipboardWindowHost.ConfigureFilePreviewAction(path => Dispatcher.Invoke(() => FilePreviewWindow.ShowPreview(path)));
     }
 }
