@@ -1,4 +1,6 @@
 using System.Windows;
+using ValroTra.Clipboard;
+using ValroTra.FilePreview.Views;
 
 namespace ValroTra;
 
@@ -13,6 +15,7 @@ public partial class App : Application
         base.OnStartup(e);
         StartLauncher();
         StartClipboard();
+        RegisterFilePreview();
     }
 
     /// <summary>
@@ -44,5 +47,13 @@ public partial class App : Application
                 () => Clipboard.ClipboardWindowHost.Show()),
         });
         Clipboard.ClipboardWindowHost.StartSilent();
+    }
+
+    /// <summary>
+    /// 把文件预览窗口注册为剪贴板的文件预览动作。
+    /// </summary>
+    private void RegisterFilePreview()
+    {
+        ClipboardWindowHost.ConfigureFilePreviewAction(path => Dispatcher.Invoke(() => FilePreviewWindow.ShowPreview(path)));
     }
 }
