@@ -1,6 +1,4 @@
 using System.Windows;
-using ValroTra.Clipboard;
-using ValroTra.FilePreview.Views;
 
 namespace ValroTra;
 
@@ -55,5 +53,6 @@ public partial class App : Application
     private void RegisterFilePreview()
     {
         ClipboardWindowHost.ConfigureFilePreviewAction(path => Dispatcher.Invoke(() => FilePreviewWindow.ShowPreview(path)));
+        Clipboard.ClipboardWindowHost.ConfigureFilePreviewAction(path => Dispatcher.Invoke(() => FilePreview.Views.FilePreviewWindow.ShowPreview(path)));
     }
 }
