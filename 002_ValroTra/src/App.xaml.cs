@@ -52,7 +52,6 @@ public partial class App : Application
     /// </summary>
     private void RegisterFilePreview()
     {
-        ClipboardWindowHost.ConfigureFilePreviewAction(path => Dispatcher.Invoke(() => FilePreviewWindow.ShowPreview(path)));
         Clipboard.ClipboardWindowHost.ConfigureFilePreviewAction(path => Dispatcher.Invoke(() => FilePreview.Views.FilePreviewWindow.ShowPreview(path)));
     }
 }
