@@ -194,11 +194,11 @@ public static class ClipboardWindowHost
     {
         InvokeOnUiThread(() =>
         {
-            // Opens the window on the Clipboard view, then selects index 5 of the manage panel
+            // Opens the window on the Clipboard view, then selects the manage panel's OCR tab
             // before making the panel visible.
             var window = EnsureWindow(ClipboardStartupView.Clipboard);
             window.ShowNormal(ClipboardStartupView.Clipboard);
-            window.ViewModel.ManagePanelSelectedIndex = 5;
+            window.ViewModel.ManagePanelSelectedIndex = ViewModels.ClipboardWindowViewModel.OcrTabIndex;
             window.ViewModel.IsManagePanelVisible = true;
         });
     }
