@@ -96,6 +96,11 @@ public class TextClipboardItem : ClipboardItem
     public bool HasTitle => !string.IsNullOrWhiteSpace(Title);
 
     /// <summary>
+    /// Returns the display title, as the clipboard window's list shows the item.
+    /// </summary>
+    public override string ToString() => DisplayTitle;
+
+    /// <summary>
     /// Gets or sets whether the item is excluded from history.
     /// </summary>
     [JsonIgnore]
@@ -187,6 +192,11 @@ public class ImageClipboardItem : ClipboardItem
     /// Gets or sets image hash.
     /// </summary>
     public string ImageHash { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Returns the pixel size, as the clipboard window's list shows the item.
+    /// </summary>
+    public override string ToString() => $"{PixelWidth}×{PixelHeight}";
 }
 
 /// <summary>
@@ -203,6 +213,11 @@ public class FileClipboardItem : ClipboardItem
     /// Gets or sets captured file paths.
     /// </summary>
     public string[] FilePaths { get; set; } = Array.Empty<string>();
+
+    /// <summary>
+    /// Returns the paths one per line, as the clipboard window's list shows the item.
+    /// </summary>
+    public override string ToString() => string.Join(Environment.NewLine, FilePaths);
 }
 
 /// <summary>
@@ -234,6 +249,12 @@ public class CustomFormatClipboardItem : ClipboardItem
     /// Gets or sets user-facing preview rows.
     /// </summary>
     public List<CustomFormatPreviewItem> PreviewItems { get; set; } = new();
+
+    /// <summary>
+    /// Returns the title, or the format name when the title is empty, as the clipboard window's
+    /// list shows the item.
+    /// </summary>
+    public override string ToString() => string.IsNullOrEmpty(Title) ? DataFormat : Title;
 
     /// <summary>
     /// Ensures the preview list exists.
