@@ -72,6 +72,7 @@ internal sealed class ClipboardPetAnimator : IDisposable
 
     /// <summary>
     /// A hidden pet stops its timer so it costs nothing; showing it resumes from the current frame.
+    /// A counted play keeps the timer running on a one-frame row too, so that it still ends.
     /// </summary>
     internal void SetActive(bool isActive)
     {
@@ -81,7 +82,7 @@ internal sealed class ClipboardPetAnimator : IDisposable
         }
 
         _isActive = isActive;
-        if (isActive && _frames.Count > 1)
+        if (isActive && (_frames.Count > 1 || _remainingPasses > 0))
         {
             _timer.Start();
         }
