@@ -112,5 +112,29 @@ public class XfyunDictationTests
         using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
             () => cancelled.RecognizeAsync(Audio(false, Speech), cancellation.Token));
+
+        // Stopped while frames are still being sent: the aborted socket fails the send loop too.
+        await using var stopped = new XfyunStreamingAsrClient(Options(server));
+        await stopped.ConnectAsync(CancellationToken.None);
+        using var stop = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => stopped.RecognizeAsync(new StoppingAudio(Audio(true, Speech, Speech, Speech), stop), stop.Token));
+    }
+
+    /// <summary>
+    /// Cancels the segment as the second frame is read, with frames still queued.
+    /// </summary>
+    private sealed class StoppingAudio(ChannelReader<byte[]> frames, CancellationTokenSource stop) : ChannelReader<byte[]>
+    {
+        private int _reads;
+
+        public override bool TryRead(out byte[] item)
+        {
+            if (++_reads == 2) stop.Cancel();
+            return frames.TryRead(out item!);
+        }
+
+        public override ValueTask<bool> WaitToReadAsync(CancellationToken cancellationToken = default)
+            => frames.WaitToReadAsync(cancellationToken);
     }
 }

@@ -115,18 +115,27 @@ internal sealed class XfyunStreamingAsrClient : IAsyncDisposable
     private async Task SendAudioAsync(ChannelReader<byte[]> audio, CancellationToken cancellationToken)
     {
         var isFirstFrame = true;
-        // WaitToReadAsync rethrows the error that the channel was completed with.
-        while (await audio.WaitToReadAsync(cancellationToken))
+        try
         {
-            while (audio.TryRead(out var frame))
+            // WaitToReadAsync rethrows the error that the channel was completed with.
+            while (await audio.WaitToReadAsync(cancellationToken))
             {
-                await SendFrameAsync(isFirstFrame ? 0 : 1, frame, isFirstFrame, cancellationToken);
-                isFirstFrame = false;
+                while (audio.TryRead(out var frame))
+                {
+                    await SendFrameAsync(isFirstFrame ? 0 : 1, frame, isFirstFrame, cancellationToken);
+                    isFirstFrame = false;
+                }
             }
-        }
 
-        _lastFrameSent = true;
-        await SendFrameAsync(2, [], isFirstFrame, cancellationToken);
+            _lastFrameSent = true;
+            await SendFrameAsync(2, [], isFirstFrame, cancellationToken);
+        }
+        catch (Exception) when (cancellationToken.IsCancellationRequested)
+        {
+            // The cancelled receive aborts the socket, so a send still in progress can fail with a
+            // WebSocketException.
+            throw new OperationCanceledException(cancellationToken);
+        }
     }
 
     private Task SendFrameAsync(int status, byte[] audio, bool includeParameters, CancellationToken cancellationToken)
