@@ -185,7 +185,7 @@ public sealed class SearchManagementWindow : Window
         var grid = Grid(_urls);
         var import = ImportBox("每行一个链接：网址；标题<Tab>网址<Tab>关键词；标题 | 网址 | 关键词；或 [标题](网址)。网址中可用 {searchText} 表示搜索词。");
         var template = new TextBox { Margin = new Thickness(0, 0, 0, 6) };
-        template.SetBinding(TextBox.TextProperty, new Binding(nameof(SearchSettings.WebSearchUrlTemplate)) { Source = _settings });
+        template.SetBinding(TextBox.TextProperty, new Binding(nameof(SearchSettings.WebSearchUrlTemplate)) { Source = _settings, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         var panel = new DockPanel();
         var header = Stack(new TextBlock { Text = "网页搜索地址（{searchText} 为搜索词）" }, template);
         DockPanel.SetDock(header, Dock.Top);
@@ -261,7 +261,7 @@ public sealed class SearchManagementWindow : Window
     private UIElement Field(string label, string property)
     {
         var box = new TextBox { Margin = new Thickness(0, 2, 0, 6), MaxWidth = 320, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
-        box.SetBinding(TextBox.TextProperty, new Binding(property) { Source = _settings });
+        box.SetBinding(TextBox.TextProperty, new Binding(property) { Source = _settings, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         return Stack(new TextBlock { Text = label, Margin = new Thickness(0, 6, 0, 0) }, box);
     }
 
