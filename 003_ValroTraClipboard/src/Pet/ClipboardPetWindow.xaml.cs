@@ -170,7 +170,7 @@ internal sealed partial class ClipboardPetWindow : Window
         WindowHelper.SetLocation(this,
             string.IsNullOrWhiteSpace(_initialState.Position)
                 ? WindowLocation.TopCenter
-                : WindowLocation.Absolute,
+                : WindowLocation.Unspecified,
             _initialState.Position);
     }
 

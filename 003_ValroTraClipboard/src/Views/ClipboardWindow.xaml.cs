@@ -3445,7 +3445,7 @@ public partial class ClipboardWindow : Window
 
             HideInsertionLine();
             // Falls back to a fixed blue when the resource is missing or not a brush.
-            var brush = TryFindResource("StrongSelectionBrush") as System.Windows.Media.Brush
+            var brush = FindResource("StrongSelectionBrush") as System.Windows.Media.Brush
                         ?? System.Windows.Media.Brushes.DodgerBlue;
             _insertionLineAdorner = InsertionLineAdorner.Attach(
                 target,
