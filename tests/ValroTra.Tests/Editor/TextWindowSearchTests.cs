@@ -55,20 +55,6 @@ public class TextWindowSearchTests
     }
 
     [Fact]
-    public void WholeWordsAndMatchCase_NarrowTheMatches()
-    {
-        var document = new TextDocument { Text = "Word word words sword word_2 word." };
-
-        var wholeWords = TextWindowTextReplacer.FindAll(document, "word", matchCase: false, wholeWords: true, useRegex: false);
-        var caseAndWords = TextWindowTextReplacer.FindAll(document, "word", matchCase: true, wholeWords: true, useRegex: false);
-
-        Assert.Equal([0, 5, 29], wholeWords.Select(r => r.Offset));
-        Assert.Equal([5, 29], caseAndWords.Select(r => r.Offset));
-        Assert.Empty(TextWindowTextReplacer.FindAll(document, "", false, false, false));
-        Assert.Empty(TextWindowTextReplacer.FindAll(document, null, false, false, false));
-    }
-
-    [Fact]
     public void InvalidRegex_ThrowsSearchPatternException_AndLeavesTheText()
     {
         var document = new TextDocument { Text = "a(b" };

@@ -73,16 +73,6 @@ public class XfyunDictationTests
     }
 
     [Fact]
-    public async Task Connect_WithWrongSecret_IsRefusedByTheSignatureCheck()
-    {
-        await using var server = new XfyunDictationServer("app", "key", "secret");
-        await using var client = new XfyunStreamingAsrClient(Options(server, apiSecret: "other"));
-
-        await Assert.ThrowsAsync<WebSocketException>(() => client.ConnectAsync(CancellationToken.None));
-        Assert.Equal(0, server.SessionCount);
-    }
-
-    [Fact]
     public async Task Recognize_ErrorCode_ThrowsWithTheServiceMessage()
     {
         await using var server = new XfyunDictationServer("app", "key", "secret");

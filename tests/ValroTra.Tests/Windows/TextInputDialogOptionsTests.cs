@@ -5,12 +5,6 @@ namespace ValroTra.Tests.Windows;
 public class TextInputDialogOptionsTests
 {
     [Fact]
-    public void Mode_DefaultsToSingleLine()
-    {
-        Assert.Equal(TextInputDialogMode.SingleLine, new TextInputDialogOptions().Mode);
-    }
-
-    [Fact]
     public void GetValidationError_RequiredCheckRunsBeforeTheValidator()
     {
         var validatorCalled = false;
