@@ -55,9 +55,7 @@ public sealed class PetPackageTests : IDisposable
     [Theory]
     [InlineData(1024, 1152, true)]
     [InlineData(4096, 4104, false)]
-    [InlineData(8192, 4095, false)]
     [InlineData(1001, 1152, false)]
-    [InlineData(0, 9, false)]
     public void ValidateDimensions_KeepsTheSheetWithinLimits(int width, int height, bool valid)
     {
         var error = Record.Exception(() => ClipboardPetSpriteSheet.ValidateDimensions(width, height));

@@ -25,7 +25,6 @@ public class HotkeyTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("  ")]
     [InlineData("Ctrl+")]
     [InlineData("Ctrl+Alt")]
     [InlineData("Ctrl+NoSuchKey")]

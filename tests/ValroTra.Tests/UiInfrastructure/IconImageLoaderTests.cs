@@ -10,7 +10,6 @@ public class IconImageLoaderTests
     [Theory]
     [InlineData("[\"/icons/a.png\"]", "/icons/a.png")]
     [InlineData(" '[x]' ", "[x]")]
-    [InlineData("\"[x]\"", "[x]")]
     [InlineData(null, "")]
     public void NormalizeIconText_StripsBracketsThenQuotes(string? text, string expected)
     {

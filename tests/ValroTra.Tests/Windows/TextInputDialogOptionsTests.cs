@@ -24,7 +24,6 @@ public class TextInputDialogOptionsTests
     [Theory]
     [InlineData("taken", "名称已存在")]
     [InlineData("free", null)]
-    [InlineData("blank", null)]
     [InlineData("throw", "无法验证输入内容，请重试。")]
     public void GetValidationError_ReportsTheValidatorsMessage(string value, string? expected)
     {

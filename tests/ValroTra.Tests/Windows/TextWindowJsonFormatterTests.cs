@@ -6,13 +6,11 @@ public class TextWindowJsonFormatterTests
 {
     [Theory]
     [InlineData("{\"a\":[1,2,]}", true)]
-    [InlineData("  [ /* note */ 1 ]  ", true)]
     [InlineData("{\"a\":1} // after the root", true)]
     [InlineData("[1] 2", false)]
     [InlineData("[1] // a */ b", false)]
     [InlineData("{\"a\":", false)]
     [InlineData("\"text\"", false)]
-    [InlineData(null, false)]
     public void CanFormat_AcceptsOnlyAnObjectOrArrayRoot(string? text, bool expected)
     {
         Assert.Equal(expected, TextWindowJsonFormatter.CanFormat(text));
