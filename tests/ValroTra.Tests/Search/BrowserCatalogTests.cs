@@ -28,11 +28,19 @@ public class BrowserCatalogTests : IDisposable
         command.CommandText = """
             CREATE TABLE urls(id INTEGER PRIMARY KEY, url TEXT, title TEXT, visit_count INTEGER, typed_count INTEGER, last_visit_time INTEGER, hidden INTEGER);
             INSERT INTO urls(url, title, visit_count, typed_count, last_visit_time, hidden) VALUES
-              ('https://news.example.org/today', 'Morning news', 3, 0, $recent, 0),
-              ('https://old.example.org/', 'Ancient page', 1, 0, $old, 0);
+              ($recentUrl, $recentTitle, $recentVisits, $typed, $recent, $hidden),
+              ($oldUrl, $oldTitle, $oldVisits, $typed, $old, $hidden);
             """;
+        command.Parameters.AddWithValue("$recentUrl", "https://news.example.org/today");
+        command.Parameters.AddWithValue("$recentTitle", "Morning news");
+        command.Parameters.AddWithValue("$recentVisits", 3);
         command.Parameters.AddWithValue("$recent", ToWebKitTime(now.AddHours(-1)));
+        command.Parameters.AddWithValue("$oldUrl", "https://old.example.org/");
+        command.Parameters.AddWithValue("$oldTitle", "Ancient page");
+        command.Parameters.AddWithValue("$oldVisits", 1);
         command.Parameters.AddWithValue("$old", ToWebKitTime(now.AddDays(-400)));
+        command.Parameters.AddWithValue("$typed", 0);
+        command.Parameters.AddWithValue("$hidden", 0);
         command.ExecuteNonQuery();
         ChromeControl.ProfileDirectory = _profile;
     }
