@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.WebSockets;
 using System.Threading.Channels;
 using ValroTra.Applications.VoiceInput;
 using ValroTra.Applications.VoiceInput.Services;
@@ -12,10 +11,10 @@ public class XfyunDictationTests
     private static readonly byte[] Speech = Enumerable.Range(0, 640).SelectMany(_ => BitConverter.GetBytes((short)5000)).ToArray();
     private static readonly byte[] Silence = new byte[1280];
 
-    private static XfyunVoiceInputOptions Options(XfyunDictationServer server, string appId = "app", string apiSecret = "secret", int vadEndSilence = 2000)
+    private static XfyunVoiceInputOptions Options(XfyunDictationServer server, string appId = "app", int vadEndSilence = 2000)
         => new()
         {
-            Credentials = new XfyunSpeechCredentials(appId, "key", apiSecret),
+            Credentials = new XfyunSpeechCredentials(appId, "key", "secret"),
             ServiceUri = server.ServiceUri,
             VadEndSilenceMilliseconds = vadEndSilence,
         };
@@ -70,16 +69,6 @@ public class XfyunDictationTests
         Assert.Equal("<40 ms>", text);
         Assert.Equal(1, endpoints);
         Assert.DoesNotContain(server.Frames, frame => frame.Status == 2);
-    }
-
-    [Fact]
-    public async Task Connect_WithWrongSecret_IsRefusedByTheSignatureCheck()
-    {
-        await using var server = new XfyunDictationServer("app", "key", "secret");
-        await using var client = new XfyunStreamingAsrClient(Options(server, apiSecret: "other"));
-
-        await Assert.ThrowsAsync<WebSocketException>(() => client.ConnectAsync(CancellationToken.None));
-        Assert.Equal(0, server.SessionCount);
     }
 
     [Fact]

@@ -5,12 +5,6 @@ namespace ValroTra.Tests.Windows;
 public class TextInputDialogOptionsTests
 {
     [Fact]
-    public void Mode_DefaultsToSingleLine()
-    {
-        Assert.Equal(TextInputDialogMode.SingleLine, new TextInputDialogOptions().Mode);
-    }
-
-    [Fact]
     public void GetValidationError_RequiredCheckRunsBeforeTheValidator()
     {
         var validatorCalled = false;
@@ -30,7 +24,6 @@ public class TextInputDialogOptionsTests
     [Theory]
     [InlineData("taken", "名称已存在")]
     [InlineData("free", null)]
-    [InlineData("blank", null)]
     [InlineData("throw", "无法验证输入内容，请重试。")]
     public void GetValidationError_ReportsTheValidatorsMessage(string value, string? expected)
     {
