@@ -78,10 +78,13 @@ internal sealed class XfyunStreamingAsrClient : IAsyncDisposable
             if (await Task.WhenAny(sendTask, receiveTask) == sendTask) await sendTask;
             return await receiveTask;
         }
-        catch
+        catch (Exception)
         {
             // The other loop is still waiting on the socket; aborting it ends that wait.
             _socket.Abort();
+            // The caller's cancel aborts the socket, so either loop can fail with a
+            // WebSocketException before its own token reads cancelled; the caller's token decides.
+            if (cancellationToken.IsCancellationRequested) throw new OperationCanceledException(cancellationToken);
             throw;
         }
         finally
@@ -115,27 +118,18 @@ internal sealed class XfyunStreamingAsrClient : IAsyncDisposable
     private async Task SendAudioAsync(ChannelReader<byte[]> audio, CancellationToken cancellationToken)
     {
         var isFirstFrame = true;
-        try
+        // WaitToReadAsync rethrows the error that the channel was completed with.
+        while (await audio.WaitToReadAsync(cancellationToken))
         {
-            // WaitToReadAsync rethrows the error that the channel was completed with.
-            while (await audio.WaitToReadAsync(cancellationToken))
+            while (audio.TryRead(out var frame))
             {
-                while (audio.TryRead(out var frame))
-                {
-                    await SendFrameAsync(isFirstFrame ? 0 : 1, frame, isFirstFrame, cancellationToken);
-                    isFirstFrame = false;
-                }
+                await SendFrameAsync(isFirstFrame ? 0 : 1, frame, isFirstFrame, cancellationToken);
+                isFirstFrame = false;
             }
+        }
 
-            _lastFrameSent = true;
-            await SendFrameAsync(2, [], isFirstFrame, cancellationToken);
-        }
-        catch (Exception) when (cancellationToken.IsCancellationRequested)
-        {
-            // The cancelled receive aborts the socket, so a send still in progress can fail with a
-            // WebSocketException.
-            throw new OperationCanceledException(cancellationToken);
-        }
+        _lastFrameSent = true;
+        await SendFrameAsync(2, [], isFirstFrame, cancellationToken);
     }
 
     private Task SendFrameAsync(int status, byte[] audio, bool includeParameters, CancellationToken cancellationToken)
@@ -172,31 +166,23 @@ internal sealed class XfyunStreamingAsrClient : IAsyncDisposable
     {
         var buffer = new byte[8 * 1024];
         using var message = new MemoryStream();
-        try
+        while (true)
         {
-            while (true)
+            message.SetLength(0);
+            ValueWebSocketReceiveResult received;
+            do
             {
-                message.SetLength(0);
-                ValueWebSocketReceiveResult received;
-                do
-                {
-                    received = await _socket.ReceiveAsync(buffer.AsMemory(), cancellationToken);
-                    if (received.MessageType == WebSocketMessageType.Close)
-                        throw new IOException("讯飞语音服务在返回最终结果前关闭了连接。");
-                    message.Write(buffer, 0, received.Count);
-                }
-                while (!received.EndOfMessage);
-
-                var response = JObject.Parse(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
-                if (!ApplyResponse(response)) continue;
-                if (!_lastFrameSent) EndpointDetected?.Invoke(this, EventArgs.Empty);
-                return _text;
+                received = await _socket.ReceiveAsync(buffer.AsMemory(), cancellationToken);
+                if (received.MessageType == WebSocketMessageType.Close)
+                    throw new IOException("讯飞语音服务在返回最终结果前关闭了连接。");
+                message.Write(buffer, 0, received.Count);
             }
-        }
-        catch (Exception) when (cancellationToken.IsCancellationRequested)
-        {
-            // A cancelled receive aborts the socket, which can surface as a WebSocketException.
-            throw new OperationCanceledException(cancellationToken);
+            while (!received.EndOfMessage);
+
+            var response = JObject.Parse(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+            if (!ApplyResponse(response)) continue;
+            if (!_lastFrameSent) EndpointDetected?.Invoke(this, EventArgs.Empty);
+            return _text;
         }
     }
 
