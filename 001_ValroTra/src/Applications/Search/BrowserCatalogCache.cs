@@ -256,6 +256,7 @@ public sealed partial class BrowserCatalogCache
         }
         catch (Exception ex)
         {
+            BrowserCatalogCacheSnapshot failed;
             lock (_gate)
             {
                 if (!IsCurrent(operation)) return;
@@ -265,8 +266,9 @@ public sealed partial class BrowserCatalogCache
                     IsRefreshing = false,
                     RefreshError = ex.Message,
                 };
+                failed = _snapshot;
             }
-            operation.Completion.TrySetResult(_snapshot);
+            operation.Completion.TrySetResult(failed);
             NotifyChanged();
             return;
         }
