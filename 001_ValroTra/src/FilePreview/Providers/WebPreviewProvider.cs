@@ -209,7 +209,17 @@ internal sealed class WebPreviewProvider : IFilePreviewProvider
         webView.Source = sourceUri;
         // Reads the file length synchronously, so a missing file throws here instead of inside a
         // handler.
-        var statusItems = ProviderUtilities.CreateFileStatus(request.Extension, new FileInfo(request.Path).Length);
+        long fileLength;
+        try
+        {
+            fileLength = new FileInfo(request.Path).Length;
+        }
+        catch
+        {
+            webView.Dispose();
+            throw;
+        }
+        var statusItems = ProviderUtilities.CreateFileStatus(request.Extension, fileLength);
         // PDF gets no copy loader, so CanCopyText is false for it; the text formats load the whole
         // file on demand.
         var isEditableText = request.Extension is ".html" or ".htm" or ".svg";
