@@ -657,6 +657,14 @@ namespace ValroTra.Clipboard
                 return false;
             }
 
+            if (clause.Operator == ClipboardQueryOperator.Contains &&
+                expected.TimeOfDay == TimeSpan.Zero)
+            {
+                var actualTicks = actual.ToUniversalTime().Ticks;
+                var dayStart = expected.ToUniversalTime().Ticks;
+                return actualTicks >= dayStart && actualTicks < dayStart + TimeSpan.TicksPerDay;
+            }
+
             return Compare(
                 actual.ToUniversalTime().Ticks,
                 expected.ToUniversalTime().Ticks,
