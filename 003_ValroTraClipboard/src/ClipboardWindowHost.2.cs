@@ -147,7 +147,7 @@ public static class ClipboardWindowHost
 
     internal static ClipboardPetSettings GetClipboardPetSettings()
         => InvokeOnUiThread(
-            () => EnsureWindow(ClipboardStartupView.Clipboard).GetClipboardPetSettings(),
+            () => (_window ?? EnsureWindow(ClipboardStartupView.Clipboard)).GetClipboardPetSettings(),
             new ClipboardPetSettings());
 
     internal static void SaveClipboardPetSettings(ClipboardPetSettings settings)
