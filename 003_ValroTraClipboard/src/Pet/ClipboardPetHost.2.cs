@@ -611,7 +611,7 @@ internal static class ClipboardPetHost
         window.ShowAndRefresh();
         // Only a pinned panel comes back with the pet. An unpinned panel stays hidden until the
         // next hover or click.
-        if (_panelWindow?.IsPinned == true) ShowPanel();
+        if (_panelWindow?.IsPinned == true) ShowPanel(force: true);
     }
 
     /// <summary>
