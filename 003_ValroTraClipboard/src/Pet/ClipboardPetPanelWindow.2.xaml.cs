@@ -48,6 +48,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
     private readonly ClipboardItemMenuController _itemMenuController;
     private bool _suppressItemClick;
     private bool _isContextMenuOpen;
+    private bool _isContextMenuShown;
     private bool _isClosed;
     private bool _isPanelDragging;
     private bool _hasPanelDragMoved;
@@ -82,6 +83,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         _petWindow.LocationChanged += PetWindow_BoundsChanged;
         _petWindow.SizeChanged += PetWindow_BoundsChanged;
         _petWindow.IsVisibleChanged += PetWindow_IsVisibleChanged;
+        PreviewMouseRightButtonUp += Window_PreviewMouseRightButtonUp;
     }
 
     internal void SetItems(IReadOnlyList<ClipboardItem> items, Color accentColor, object? commandSource = null)
@@ -299,6 +301,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         }
 
         _isContextMenuOpen = true;
+        _isContextMenuShown = true;
         PointerEntered?.Invoke(this, EventArgs.Empty);
         _contextMenuItem = item;
         SuppressItemToolTips(sender as DependencyObject ?? this);
@@ -386,6 +389,24 @@ internal sealed partial class ClipboardPetPanelWindow : Window
     {
         if (sender is ContextMenu menu) menu.Closed -= ClipboardItemContextMenu_Closed;
         _isContextMenuOpen = false;
+        _isContextMenuShown = false;
+        _contextMenuItem = null;
+        RestoreItemToolTips();
+        PointerExited?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void Window_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (!_isContextMenuOpen || _isContextMenuShown) return;
+        Dispatcher.BeginInvoke(
+            new Action(ClearUnshownContextMenu),
+            System.Windows.Threading.DispatcherPriority.Background);
+    }
+
+    private void ClearUnshownContextMenu()
+    {
+        if (!_isContextMenuOpen || _isContextMenuShown) return;
+        _isContextMenuOpen = false;
         _contextMenuItem = null;
         RestoreItemToolTips();
         PointerExited?.Invoke(this, EventArgs.Empty);
@@ -436,6 +457,11 @@ internal sealed partial class ClipboardPetPanelWindow : Window
     private void RootGrid_MouseLeave(object sender, MouseEventArgs e)
     {
         if (_isPanelDragging) return;
+        if (_isContextMenuOpen && !_isContextMenuShown)
+        {
+            ClearUnshownContextMenu();
+            return;
+        }
         PointerExited?.Invoke(this, EventArgs.Empty);
     }
 
