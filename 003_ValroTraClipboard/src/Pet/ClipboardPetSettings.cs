@@ -28,8 +28,8 @@ internal sealed class ClipboardPetSettings
             ShowRecentItemsOnHover = ShowRecentItemsOnHover,
             RecentItemCount = RecentItemCount,
             HideWhenForegroundIsFullScreen = HideWhenForegroundIsFullScreen,
-            HiddenApplications = HiddenApplications
-                .Select(rule => rule.Clone())
+            HiddenApplications = HiddenApplications?
+                .Select(rule => rule?.Clone())
                 .ToList()
         };
 
