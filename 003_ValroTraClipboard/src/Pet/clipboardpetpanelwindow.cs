@@ -64,6 +64,11 @@ internal sealed partial class ClipboardPetPanelWindow : Window
     /// </summary>
     private string? _pendingDragItemId;
     private bool _isContextMenuOpen;
+    /// <summary>
+    /// True from ContextMenuOpening until the item menu closes, so a right press whose menu never
+    /// opens can be told apart.
+    /// </summary>
+    private bool _hasContextMenuOpened;
     private bool _isClosed;
     private bool _isPanelDragging;
     private bool _hasPanelDragMoved;
@@ -98,6 +103,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         _pasteHistoryItem = pasteHistoryItem ?? ClipboardWindowHost.PasteHistoryItemWithoutActivationAsync;
         InitializeComponent();
         _itemMenuController = new ClipboardItemMenuController();
+        PreviewMouseRightButtonUp += Window_PreviewMouseRightButtonUp;
         // These subscriptions are removed in Window_Closed, so a closed panel is no longer
         // repositioned or hidden by the pet's events.
         _petWindow.LocationChanged += PetWindow_BoundsChanged;
@@ -340,6 +346,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         }
 
         _isContextMenuOpen = true;
+        _hasContextMenuOpened = true;
         PointerEntered?.Invoke(this, EventArgs.Empty);
         SuppressItemToolTips(sender as DependencyObject);
         // Kept unfocusable, like the rest of the panel, which never takes keyboard focus.
@@ -364,6 +371,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         }
 
         _isContextMenuOpen = false;
+        _hasContextMenuOpened = false;
         RestoreItemToolTips();
         PointerExited?.Invoke(this, EventArgs.Empty);
     }
@@ -434,6 +442,27 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         PointerExited?.Invoke(this, EventArgs.Empty);
     }
 
+    private void Window_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        // Checked after the release has been processed, when any item menu has had its chance to
+        // open.
+        _ = Dispatcher.BeginInvoke(
+            new Action(ClearUnopenedContextMenu),
+            System.Windows.Threading.DispatcherPriority.Input);
+    }
+
+    private void ClearUnopenedContextMenu()
+    {
+        if (!_isContextMenuOpen || _hasContextMenuOpened)
+        {
+            return;
+        }
+
+        _isContextMenuOpen = false;
+        RestoreItemToolTips();
+        PointerExited?.Invoke(this, EventArgs.Empty);
+    }
+
     private void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         var petHwnd = new System.Windows.Interop.WindowInteropHelper(_petWindow).Handle;
@@ -463,6 +492,11 @@ internal sealed partial class ClipboardPetPanelWindow : Window
 
     private void Window_PreviewMouseMove(object sender, MouseEventArgs e)
     {
+        if (e.RightButton != MouseButtonState.Pressed)
+        {
+            ClearUnopenedContextMenu();
+        }
+
         if (!_isPanelDragging)
         {
             return;
