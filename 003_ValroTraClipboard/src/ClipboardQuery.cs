@@ -815,12 +815,19 @@ internal static class ClipboardQueryEvaluator
 
     /// <summary>
     /// The clause value is parsed again here, so `now-3d` is taken relative to nowUtc at each
-    /// evaluation. Both sides are compared as UTC ticks.
+    /// evaluation. Both sides are compared as UTC ticks; a plain date with no sign, such as
+    /// `captured:2024-05-01`, matches the whole of that UTC day.
     /// </summary>
     private static bool MatchDate(DateTime actual, ClipboardQueryClause clause, DateTime nowUtc)
     {
         if (!ClipboardQueryParser.TryParseCapturedTime(clause.Value, nowUtc, out DateTime right))
             return false;
+
+        if (clause.Operator == ClipboardQueryOperator.Contains && right.TimeOfDay == TimeSpan.Zero)
+        {
+            long actualTicks = actual.ToUniversalTime().Ticks;
+            return actualTicks >= right.Ticks && actualTicks < right.Ticks + TimeSpan.TicksPerDay;
+        }
 
         return Compare(actual.ToUniversalTime().Ticks, right.ToUniversalTime().Ticks, clause.Operator);
     }

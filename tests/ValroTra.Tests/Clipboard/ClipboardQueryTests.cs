@@ -85,6 +85,7 @@ public class ClipboardQueryTests
         Assert.True(ClipboardQueryParser.Matches(Picture(), "captured:<=now-1w"));
         Assert.False(ClipboardQueryParser.Matches(Picture(), "captured:>=now-3d"));
         Assert.True(ClipboardQueryParser.Matches(Picture(), "captured:>=2000-01-01T00:00:00Z"));
+        Assert.True(ClipboardQueryParser.Matches(Picture(), $"captured:{Now.AddDays(-10):yyyy-MM-dd}"));
         Assert.True(ClipboardQueryParser.TryParseCapturedTime("now-2d", Now, out var twoDaysAgo));
         Assert.Equal(Now.AddDays(-2), twoDaysAgo);
     }
