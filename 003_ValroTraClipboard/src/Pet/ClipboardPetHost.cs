@@ -1083,11 +1083,11 @@ internal static class ClipboardPetHost
         }
 
         petWindow.ShowAndRefresh();
-        // Only a pinned panel is reopened. ShowPanel is not forced, so it appears only if hover
-        // display is also enabled.
+        // Only a pinned panel is reopened. ShowPanel is forced, as a click is, so a panel pinned
+        // while hover display is off comes back too.
         if (_panelWindow?.IsPinned == true)
         {
-            ShowPanel();
+            ShowPanel(true);
         }
     }
 
