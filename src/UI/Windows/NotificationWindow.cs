@@ -45,7 +45,7 @@ partial class NotificationWindow
     /// Counted in text elements, not chars, so combining sequences are never split.
     /// </summary>
     private const int MaximumDisplayTextElementCount = 180;
-    private const uint MonitorDefaultToNearest = 2;
+    private const uint MonitorDefaultToNearest = NativeMethods.MONITOR_DEFAULTTONEAREST;
     private static readonly TimeSpan NotificationLifetime = TimeSpan.FromSeconds(5);
 
     /// <summary>

@@ -333,9 +333,9 @@ namespace ValroTra.UI.Windows
 
             var positiveRequirements = 0;
             var bestScoreSum = 0;
-            var bestScore = int.MaxValue;
+            var weakestTermScore = int.MaxValue;
             var bestStart = int.MaxValue;
-            var slowestTier = 0;
+            var worstTier = 0;
             foreach (var term in query.Terms)
             {
                 var match = BestFieldMatch(item, term, fuzzy: !term.IsExcluded);
@@ -355,10 +355,10 @@ namespace ValroTra.UI.Windows
                 }
 
                 positiveRequirements++;
-                bestScore = Math.Min(bestScore, match.Score);
+                weakestTermScore = Math.Min(weakestTermScore, match.Score);
                 bestScoreSum = checked(bestScoreSum + match.Score);
                 bestStart = Math.Min(bestStart, match.Start);
-                slowestTier = Math.Max(slowestTier, match.Tier);
+                worstTier = Math.Max(worstTier, match.Tier);
             }
 
             // A query of only exclusions that the item survives yields a match with zero score,
@@ -368,8 +368,8 @@ namespace ValroTra.UI.Windows
                 return new SearchMatch(true, 0, 0, 0);
             }
 
-            var aggregateScore = bestScore * 100 + bestScoreSum + GetTypeRankingBoost(item.DataType);
-            return new SearchMatch(true, aggregateScore, bestStart, slowestTier);
+            var aggregateScore = weakestTermScore * 100 + bestScoreSum + GetTypeRankingBoost(item.DataType);
+            return new SearchMatch(true, aggregateScore, bestStart, worstTier);
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ public sealed partial class SearchWindow : Window
     /// Row height used unless options give another; the item style also adds a 1-unit margin above
     /// and below each row, which ResultRowExtent adds back.
     /// </summary>
-    private const double DefaultResultRowHeight = 52;
+    internal const double DefaultResultRowHeight = 52;
     /// <summary>
     /// Matches the 1-unit top border of ResultsListBox so height budgets count it once.
     /// </summary>
@@ -1486,8 +1486,7 @@ public sealed partial class SearchWindow : Window
                 ResultsListBox.ItemsSource = results;
             }
 
-            var selectedIndex = FindPreferredEnabledIndex(results, _hasExplicitSelection ? _preferredSelection : null);
-            ResultsListBox.SelectedIndex = selectedIndex;
+            ResultsListBox.SelectedIndex = FindPreferredEnabledIndex(results, _hasExplicitSelection ? _preferredSelection : null);
             ResultsListBox.IsHitTestVisible = true;
             ResultsListBox.Opacity = 1;
             var selectedItem = ResultsListBox.SelectedItem as SearchResultItem;
@@ -1623,8 +1622,7 @@ public sealed partial class SearchWindow : Window
             return false;
         }
 
-        var selectedIndex = ResultsListBox.SelectedIndex;
-        var enabledPosition = Array.IndexOf(enabledIndices, selectedIndex);
+        var enabledPosition = Array.IndexOf(enabledIndices, ResultsListBox.SelectedIndex);
         if (enabledPosition < 0)
         {
             enabledPosition = key is Key.Up or Key.PageUp or Key.Home ? 0 : -1;

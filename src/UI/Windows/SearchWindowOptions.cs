@@ -265,7 +265,7 @@ namespace ValroTra.UI.Windows
         /// <summary>
         /// 单个结果行高。
         /// </summary>
-        public double ResultRowHeight { get; init; } = 52;
+        public double ResultRowHeight { get; init; } = SearchWindow.DefaultResultRowHeight;
 
         /// <summary>
         /// 调用方回调启动后隐藏窗口。

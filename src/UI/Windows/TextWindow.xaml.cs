@@ -711,7 +711,7 @@ public sealed partial class TextWindow : HandyControl.Controls.Window
             _searchPanel.SearchPattern = selection;
 
         _searchPanel.Open();
-        ((FrameworkElement)_searchPanel).ApplyTemplate();
+        _searchPanel.ApplyTemplate();
         SetReplaceExpanded(showReplace);
 
         // Repeated at Input priority once the panel is in the visual tree, in case the template
@@ -719,7 +719,7 @@ public sealed partial class TextWindow : HandyControl.Controls.Window
         // search box.
         Dispatcher.BeginInvoke(() =>
         {
-            ((FrameworkElement)_searchPanel).ApplyTemplate();
+            _searchPanel.ApplyTemplate();
             SetReplaceExpanded(showReplace);
             _searchPanel.Reactivate();
             QueueSearchStateUpdate();
