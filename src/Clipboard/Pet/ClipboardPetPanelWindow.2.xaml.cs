@@ -151,10 +151,10 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         var panelHeight = panelRect.Height;
         // The panel overlaps the pet by PetOverlap pixels. If the right side would cross the
         // work-area margin, it flips to the pet's left side.
-        var right = petRect.Right - PetOverlap;
-        if (right + panelWidth > monitorInfo.rcWork.Right - ScreenMargin)
+        var left = petRect.Right - PetOverlap;
+        if (left + panelWidth > monitorInfo.rcWork.Right - ScreenMargin)
         {
-            right = petRect.Left - panelWidth + PetOverlap;
+            left = petRect.Left - panelWidth + PetOverlap;
         }
         // Centres the panel vertically on the pet. Example: pet top 100, height 200, panel height
         // 120 gives top = 100 + 40 = 140.
@@ -163,8 +163,8 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         // The upper bound is never below the lower bound, so Math.Clamp does not throw when the
         // panel is wider or taller than the work area less its margins. The panel is then pinned
         // to the left or top margin.
-        right = Math.Clamp(
-            right,
+        left = Math.Clamp(
+            left,
             monitorInfo.rcWork.Left + ScreenMargin,
             Math.Max(
                 monitorInfo.rcWork.Left + ScreenMargin,
@@ -182,7 +182,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         NativeMethods.SetWindowPos(
             _handle,
             NativeMethods.HWND_TOPMOST,
-            right,
+            left,
             top,
             0,
             0,

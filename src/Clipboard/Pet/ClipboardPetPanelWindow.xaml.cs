@@ -188,7 +188,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
             return;
         }
 
-        var monitor = NativeMethods.MonitorFromWindow(petHwnd, 2u);
+        var monitor = NativeMethods.MonitorFromWindow(petHwnd, NativeMethods.MONITOR_DEFAULTTONEAREST);
         var monitorInfo = MONITORINFO.Create();
         if (monitor == nint.Zero || !NativeMethods.GetMonitorInfo(monitor, ref monitorInfo))
         {
@@ -693,7 +693,7 @@ internal sealed partial class ClipboardPetPanelWindow : Window
         }
 
         handled = true;
-        return (nint)MaNoActivate;
+        return MaNoActivate;
     }
 
     private void Window_PreviewGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)

@@ -51,7 +51,7 @@ internal sealed partial class ClipboardPetWindow : Window
     private const double MinimumScale = 0.25;
     private const double MaximumScale = 3.0;
     private const double ScaleStep = 1.10;
-    private const uint MonitorDefaultToNearest = 2;
+    private const uint MonitorDefaultToNearest = NativeMethods.MONITOR_DEFAULTTONEAREST;
 
     private readonly ClipboardPetAnimator _animator;
     private readonly System.Windows.Threading.DispatcherTimer _panelHoverTimer;
