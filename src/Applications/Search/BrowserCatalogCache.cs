@@ -372,7 +372,7 @@ public sealed partial class BrowserCatalogCache
         // this round.
         var handlers = Changed;
         if (handlers is null) return;
-        foreach (EventHandler dispatch in handlers.GetInvocationList().Cast<EventHandler>())
+        foreach (EventHandler dispatch in handlers.GetInvocationList())
         {
             // Each handler is isolated, so one that throws does not stop the rest or the cache.
             try

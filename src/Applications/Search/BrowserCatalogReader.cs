@@ -241,11 +241,10 @@ public static class BrowserCatalogReader
             throw new InvalidOperationException("Quicker 浏览器插件没有返回连接标识，已停止读取以避免混合不同浏览器配置。");
         }
 
-        var environmentName = tab.EnvName ?? string.Empty;
         return new BrowserCatalogTargetIdentity(
             browser,
             processId,
-            environmentName,
+            tab.EnvName ?? string.Empty,
             tab.ConnectionId);
     }
 

@@ -47,17 +47,17 @@ public static class SearchBatchImport
 
             // 批量导入格式：标题、链接、关键词。优先使用 Tab，
             // 否则接受管道符作为字段分隔。
-            var loaderParts = line.Contains('\t')
+            var fields = line.Contains('\t')
                 ? line.Split('\t')
                 : line.Contains('|') && !line.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                     ? line.Split('|', 3)
                     : [line];
-            if (loaderParts.Length >= 2)
+            if (fields.Length >= 2)
             {
-                title = loaderParts[0].Trim();
-                candidate = loaderParts[1].Trim();
-                keywords = loaderParts.Length > 2
-                    ? string.Join(" ", loaderParts.Skip(2)).Trim()
+                title = fields[0].Trim();
+                candidate = fields[1].Trim();
+                keywords = fields.Length > 2
+                    ? string.Join(" ", fields.Skip(2)).Trim()
                     : string.Empty;
             }
             else

@@ -25,7 +25,7 @@ public sealed class SearchSettings
     /// </summary>
     internal Exception? LoadError { get; set; }
 
-    public int SelectedTextMaxLength { get; set; } = 512;
+    public int SelectedTextMaxLength { get; set; } = SelectedTextQuery.DefaultMaxLength;
 
     public bool SelectedTextEnabled { get; set; }
 
@@ -159,10 +159,10 @@ public sealed class SearchSettings
     internal void Normalize()
     {
         // For example, 0 becomes 1 and 10,000 becomes 4,096.
-        SelectedTextMaxLength = Math.Clamp(SelectedTextMaxLength, 1, 4096);
+        SelectedTextMaxLength = Math.Clamp(SelectedTextMaxLength, SelectedTextQuery.MinLength, SelectedTextQuery.MaxLength);
         BrowserName = (BrowserName ?? string.Empty).Trim().ToLowerInvariant();
         SourceOrder = SearchSourceOrder.Normalize(SourceOrder).ToList();
-        BrowserHistoryDays = Math.Clamp(BrowserHistoryDays, 1, 3650);
+        BrowserHistoryDays = Math.Clamp(BrowserHistoryDays, 1, BrowserCatalogReader.MaxHistoryDays);
         BrowserHistoryLimit = Math.Clamp(BrowserHistoryLimit, 100, 50_000);
         // A blank template falls back to the default; any other value is trimmed and must still
         // pass IsValidWebSearchTemplate below, or it is replaced as well.
@@ -497,8 +497,8 @@ public sealed class SearchTextEntry
 
         // When the 64th character is a high surrogate, the cut moves back one so a surrogate pair
         // is not split.
-        var line = char.IsHighSurrogate(firstLine[63]) ? 63 : 64;
-        return firstLine[..line] + "…";
+        var cutLength = char.IsHighSurrogate(firstLine[63]) ? 63 : 64;
+        return firstLine[..cutLength] + "…";
     }
 }
 
@@ -601,8 +601,9 @@ public static class SearchSettingsStore
         var normalized = settings.Clone();
         ValidateTextEncoding(normalized);
         normalized.Normalize();
-        var content = System.Text.Json.JsonSerializer.Serialize(normalized, JsonOptions);
-        ValroTra.Utilities.FileSystemHelper.WriteAllTextAtomic(filePath, content);
+        ValroTra.Utilities.FileSystemHelper.WriteAllTextAtomic(
+            filePath,
+            System.Text.Json.JsonSerializer.Serialize(normalized, JsonOptions));
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ public sealed class XfyunVoiceInputOptions
     public Window? Owner { get; init; }
 
     /// <summary>
-    /// 音频 PCM 帧源工厂；为空时使用 Vendor/FeiYin 的真实录音设备，供无头入口和 UI 测试替身复用。
+    /// 音频 PCM 帧源工厂；为空时使用 NAudio 的真实录音设备，供无头入口和 UI 测试替身复用。
     /// </summary>
     public Func<IAudioFrameSource>? AudioSourceFactory { get; init; }
 

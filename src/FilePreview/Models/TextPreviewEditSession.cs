@@ -95,17 +95,17 @@ internal sealed class TextPreviewEditSession : IDisposable
 
         // The temporary file sits in the target's folder and has a random GUID in its name, so
         // CreateNew does not collide with an existing file.
-        var backupPath = Path.Combine(
+        var tempPath = Path.Combine(
             Path.GetDirectoryName(path)!,
             $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
         try
         {
             // Written and flushed to disk before the target is checked, so the swap moves complete
             // data.
-            using (var backup = new FileStream(backupPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var tempStream = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                backup.Write(updatedBytes);
-                backup.Flush(flushToDisk: true);
+                tempStream.Write(updatedBytes);
+                tempStream.Flush(flushToDisk: true);
             }
             // This handle stays open through File.Replace; its sharing mode lets others read and
             // delete the file meanwhile.
@@ -122,13 +122,13 @@ internal sealed class TextPreviewEditSession : IDisposable
             if (!currentBytes.AsSpan().SequenceEqual(savedBytes)) throw ExternalChange();
             // No copy of the replaced file is kept. On success the temporary file has been moved,
             // so the delete below finds nothing to remove.
-            File.Replace(backupPath, path, null);
+            File.Replace(tempPath, path, null);
         }
         finally
         {
             // Cleanup ignores IO and access errors, so it cannot replace the save's own exception
             // or result.
-            try { File.Delete(backupPath); }
+            try { File.Delete(tempPath); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }

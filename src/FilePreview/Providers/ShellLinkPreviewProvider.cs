@@ -214,7 +214,7 @@ internal sealed class ShellLinkPreviewProvider : IFilePreviewProvider
     private static void CopyTargetPath(string targetPath)
     {
         var succeeded = false;
-        string? exception = null;
+        string? errorMessage = null;
 
         try
         {
@@ -222,7 +222,7 @@ internal sealed class ShellLinkPreviewProvider : IFilePreviewProvider
         }
         catch (Exception ex)
         {
-            exception = ex.Message;
+            errorMessage = ex.Message;
         }
 
         if (succeeded)
@@ -231,7 +231,7 @@ internal sealed class ShellLinkPreviewProvider : IFilePreviewProvider
         }
         else
         {
-            AppHelper.ShowError($"复制目标路径失败：{targetPath}{(string.IsNullOrWhiteSpace(exception) ? string.Empty : Environment.NewLine + exception)}");
+            AppHelper.ShowError($"复制目标路径失败：{targetPath}{(string.IsNullOrWhiteSpace(errorMessage) ? string.Empty : Environment.NewLine + errorMessage)}");
         }
     }
 
