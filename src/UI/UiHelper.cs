@@ -54,14 +54,14 @@ public static class UiHelper
     {
         for (var current = element; current is not null; current = GetParent(current))
         {
-            if (current is FrameworkElement { DataContext: T fe })
+            if (current is FrameworkElement { DataContext: T elementDataContext })
             {
-                return fe;
+                return elementDataContext;
             }
 
-            if (current is FrameworkContentElement { DataContext: T fce })
+            if (current is FrameworkContentElement { DataContext: T contentDataContext })
             {
-                return fce;
+                return contentDataContext;
             }
         }
 

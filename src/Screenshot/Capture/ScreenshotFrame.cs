@@ -70,7 +70,7 @@ internal sealed class ScreenshotFrame {
 
             // 忽略不可激活的工具窗口（WS_EX_TOOLWINDOW + WS_EX_NOACTIVATE），如悬浮工具条。
             var exStyle = NativeMethods.GetWindowLongPtr(hWnd, NativeMethods.GWL_EXSTYLE);
-            const long toolWindowNoActivate = 0x00000080L | 0x08000000L;
+            const long toolWindowNoActivate = WindowHelper.WS_EX_TOOLWINDOW | WindowHelper.WS_EX_NOACTIVATE;
             if ((exStyle.ToInt64() & toolWindowNoActivate) == toolWindowNoActivate) {
                 return true;
             }

@@ -334,8 +334,7 @@ internal sealed class OverlayEngine : IDisposable
             WindowStartupLocation = WindowStartupLocation.Manual;
             // The root grid is focusable and is its own focus scope; it holds the active layer's
             // view, and the engine adds and clears its children.
-            var root = new Grid { Focusable = true };
-            Root = root;
+            Root = new Grid { Focusable = true };
             FocusManager.SetIsFocusScope(Root, true);
             Content = Root;
         }

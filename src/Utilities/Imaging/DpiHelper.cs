@@ -54,8 +54,7 @@ public static class DpiHelper
         var info = MONITORINFO.Create();
         if (monitor == IntPtr.Zero || !NativeMethods.GetMonitorInfo(monitor, ref info))
         {
-            var area = SystemParameters.WorkArea;
-            return DipToPxOnScreen(area, window);
+            return DipToPxOnScreen(SystemParameters.WorkArea, window);
         }
         return new Rect(info.rcWork.Left, info.rcWork.Top, info.rcWork.Width, info.rcWork.Height);
     }

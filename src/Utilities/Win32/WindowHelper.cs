@@ -14,9 +14,9 @@ namespace ValroTra.Utilities.Win32;
 
 public static class WindowHelper
 {
-    private const long WS_EX_TOOLWINDOW = 0x00000080L;
+    internal const long WS_EX_TOOLWINDOW = 0x00000080L;
     private const long WS_EX_APPWINDOW = 0x00040000L;
-    private const long WS_EX_NOACTIVATE = 0x08000000L;
+    internal const long WS_EX_NOACTIVATE = 0x08000000L;
     private const long WS_MAXIMIZEBOX = 0x00010000L;
     private const int SW_RESTORE = 9;
     private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
