@@ -121,8 +121,7 @@ public static class ClipboardLibrary
             foreach (var item in group.Items)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var entry = new ClipboardLibraryEntry(item, group.Id, group.Title);
-                entries.Add(entry);
+                entries.Add(new ClipboardLibraryEntry(item, group.Id, group.Title));
             }
         }
 

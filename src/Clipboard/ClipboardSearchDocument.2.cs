@@ -146,7 +146,7 @@ namespace ValroTra.Clipboard
                 return true;
             }
 
-            var operatorName = separator == '~'
+            var @operator = separator == '~'
                 ? ClipboardQueryOperator.Regex
                 : ParseComparisonOperator(ref token, separatorIndex + 1);
             var fieldName = token[..separatorIndex];
@@ -159,7 +159,7 @@ namespace ValroTra.Clipboard
             }
 
             Regex? compiledRegex = null;
-            if (operatorName == ClipboardQueryOperator.Regex)
+            if (@operator == ClipboardQueryOperator.Regex)
             {
                 if (field is not (
                     ClipboardQueryField.Search or ClipboardQueryField.Url or
@@ -177,7 +177,7 @@ namespace ValroTra.Clipboard
                     return false;
                 }
             }
-            else if (!ValidateScalar(field, value, operatorName, out var validationError))
+            else if (!ValidateScalar(field, value, @operator, out var validationError))
             {
                 errors.Add(validationError ?? $"字段“{fieldName}”的值无效。");
                 return false;
@@ -189,7 +189,7 @@ namespace ValroTra.Clipboard
                 value,
                 negated,
                 quoted,
-                operatorName,
+                @operator,
                 compiledRegex);
             return true;
         }
@@ -606,7 +606,7 @@ namespace ValroTra.Clipboard
             var expected = clause.Value.Trim();
             var path = document.SourceProcessPath ?? string.Empty;
             var name = document.ProcessName;
-            bool matches = clause.Operator switch
+            return clause.Operator switch
             {
                 ClipboardQueryOperator.Equal =>
                     string.Equals(path, expected, StringComparison.OrdinalIgnoreCase) ||
@@ -618,8 +618,6 @@ namespace ValroTra.Clipboard
                     path.Contains(expected, StringComparison.OrdinalIgnoreCase) ||
                     name.Contains(expected, StringComparison.OrdinalIgnoreCase)
             };
-
-            return matches;
         }
 
         private static bool MatchBoolean(bool actual, ClipboardQueryClause clause)

@@ -146,7 +146,7 @@ public sealed class ClipboardSearchDocument
     /// </summary>
     private static string CreateDefaultText(ClipboardItem item)
     {
-        string value = item switch
+        return item switch
         {
             TextClipboardItem text => JoinNonEmpty(text.Title, text.Text),
             FileClipboardItem file => JoinNonEmpty(file.FilePaths ?? []),
@@ -158,7 +158,6 @@ public sealed class ClipboardSearchDocument
                     .Select(preview => string.Join(" ", preview.Title, preview.Description, preview.Action))]),
             _ => string.Empty
         };
-        return value;
     }
 
     private static string JoinNonEmpty(params string?[] values)

@@ -658,8 +658,8 @@ public static class ClipboardWindowHost
             return dispatcher;
         }
 
-        var application = System.Windows.Application.Current?.Dispatcher;
-        return application ?? _window?.Dispatcher;
+        var applicationDispatcher = System.Windows.Application.Current?.Dispatcher;
+        return applicationDispatcher ?? _window?.Dispatcher;
     }
 
     private static void InvokeOnUiThread(Action action)

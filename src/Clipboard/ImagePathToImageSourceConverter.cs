@@ -18,7 +18,7 @@ internal sealed class ImagePathToImageSourceConverter : IValueConverter
         // item.
         var path = value switch
         {
-            null => (string?)null,
+            null => null,
             string single => single,
             string[] { Length: 1 } many when many[0].IsImagePath() => many[0],
             _ => null,

@@ -175,12 +175,12 @@ internal sealed class ClipboardQuickInteractionController : IDisposable
             // The first Advance freezes the candidate list; with no items it cancels and returns.
             if (_heldCandidates == null && !BeginHeldSelection()) return;
             if (!ValidateHeldSelection()) { HideQuick(); return; }
-            var zOrder = _heldCandidates!.Select(candidate => candidate.Item).ToArray();
-            var index = Array.IndexOf(zOrder, _model.SelectedItem);
+            var heldItems = _heldCandidates!.Select(candidate => candidate.Item).ToArray();
+            var index = Array.IndexOf(heldItems, _model.SelectedItem);
             // Steps once through the frozen order and wraps. With 3 candidates and index 2 the
             // next index is (2+1+3)%3 = 0; a selection outside the list gives index -1 and lands
             // on the first.
-            _model.SelectedItem = zOrder[(index + 1 + zOrder.Length) % zOrder.Length];
+            _model.SelectedItem = heldItems[(index + 1 + heldItems.Length) % heldItems.Length];
             SynchronizeSelection();
             return;
         }
@@ -190,12 +190,10 @@ internal sealed class ClipboardQuickInteractionController : IDisposable
             // The baseline is taken at release, before validation, and travels with the paste as
             // its initial clipboard sequence.
             var baseline = _model.Session.CapturePasteBaseline();
-            ClipboardItem selected;
             if (!ValidateHeldSelection() || _model.SelectedItem is not { } selectedItem) { HideQuick(); return; }
-            selected = selectedItem;
             // Pastes a snapshot of the selected item; the held state itself is cleared later
             // inside PasteCoreAsync, after hiding.
-            var selection = new[] { ClipboardItemSnapshot.Create(selected) };
+            var selection = new[] { ClipboardItemSnapshot.Create(selectedItem) };
             var epoch = _epoch;
             // Zeroing the id makes any further event from this gesture fail the id check.
             _winVGestureId = 0;
@@ -807,8 +805,8 @@ internal sealed class ClipboardQuickInteractionController : IDisposable
     private static nint NormalizeRootWindow(nint hwnd)
     {
         if (hwnd == nint.Zero || !NativeMethods.IsWindow(hwnd)) return nint.Zero;
-        var owner = NativeMethods.GetAncestor(hwnd, GetAncestorFlags.GetRoot);
-        return owner != nint.Zero ? owner : hwnd;
+        var root = NativeMethods.GetAncestor(hwnd, GetAncestorFlags.GetRoot);
+        return root != nint.Zero ? root : hwnd;
     }
 
     /// <summary>

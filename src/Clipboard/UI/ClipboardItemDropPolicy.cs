@@ -37,8 +37,8 @@ internal static class ClipboardItemDropPolicy
 
         // The groups are copied to an array because they are enumerated twice, and the target
         // group must be one of them by reference.
-        var targetGroups = groups.ToArray();
-        if (!targetGroups.Any(group => ReferenceEquals(group, targetGroup)))
+        var allGroups = groups.ToArray();
+        if (!allGroups.Any(group => ReferenceEquals(group, targetGroup)))
             return false;
         // liveItems collects every non-null entry across all groups, and ambiguousItems collects
         // the ones seen more than once; the id sets do the same for non-blank ids.
@@ -48,7 +48,7 @@ internal static class ClipboardItemDropPolicy
         var ambiguousIds = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
         var beforeMatches = 0;
         var beforeIdMatches = 0;
-        foreach (var group in targetGroups)
+        foreach (var group in allGroups)
         foreach (var item in group.Items)
         {
             if (item == null)

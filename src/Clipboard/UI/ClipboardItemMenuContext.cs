@@ -45,7 +45,7 @@ internal sealed class ClipboardItemMenuContext
     internal ClipboardItemMenuScope Scope { get; }
     internal Action<string> PreviewFileAction { get; }
     internal string PreviewFilePath { get; }
-    // 保留中の遅延終了中は、引き継ぎ不要の破壊的操作・D&D を無効化する 。
+    // 保留中の遅延終了中は、引き継ぎ不要の破壊的操作・D&D を無効化する。
     internal bool CanExecute =>
         ViewModel == null ||
         (!ViewModel.Session.IsClosed &&

@@ -2677,7 +2677,7 @@ public partial class ClipboardWindow : Window
                 return;
             }
 
-            var usesTimeLanguage = field is "length" or "captured" or "capturedAtUtc";
+            var containsMeansEquals = field is "length" or "captured" or "capturedAtUtc";
             foreach (var item in SearchFilterOperatorComboBox.Items)
             {
                 if (item is not ComboBoxItem comboItem
@@ -2688,7 +2688,7 @@ public partial class ClipboardWindow : Window
 
                 comboItem.Content = tag switch
                 {
-                    "contains" when usesTimeLanguage => "等于",
+                    "contains" when containsMeansEquals => "等于",
                     "lt" when field is "captured" or "capturedAtUtc" => "早于",
                     "lte" when field is "captured" or "capturedAtUtc" => "不晚于",
                     "gt" when field is "captured" or "capturedAtUtc" => "晚于",
@@ -2776,7 +2776,7 @@ public partial class ClipboardWindow : Window
                 "名称",
                 null,
                 true,
-                64));
+                ClipboardSearchPreset.MaximumTitleLength));
             if (title == null)
             {
                 return;
@@ -3358,7 +3358,7 @@ public partial class ClipboardWindow : Window
             var plan = GetItemDropPlan(
                 e,
                 targetGroup,
-                (targetContainer as FrameworkElement)?.DataContext as ClipboardItem);
+                targetContainer?.DataContext as ClipboardItem);
             e.Effects = plan?.Effect ?? DragDropEffects.None;
             if (plan != null && !drop && targetContainer != null)
             {
